@@ -201,7 +201,7 @@ namespace MitaRix.CanteenPos
             }
             catch (Exception ex)
             {
-                KioskLogger.Warning("canteen_pos_balance_topup_card_failed", "Bakiye yükleme ekranında kart çözümlenemedi, yerel önbellek deneniyor.", ex: ex);
+                KioskLogger.Warning("canteen_pos_balance_topup_card_failed", "Bakiye yükleme ekranında kart çözümlenemedi, yerel önbellek deneniyor.", exception: ex);
                 ResolveCardFromLocalCache(cardUid);
             }
             finally
@@ -448,7 +448,7 @@ namespace MitaRix.CanteenPos
                 }
                 catch (Exception ex)
                 {
-                    KioskLogger.Warning("canteen_pos_balance_topup_wallet_status_failed", "Öğrenci bakiye/limit bilgisi alınamadı.", ex: ex);
+                    KioskLogger.Warning("canteen_pos_balance_topup_wallet_status_failed", "Öğrenci bakiye/limit bilgisi alınamadı.", exception: ex);
                     TxtInfoLimit.Text = "Bilinmiyor";
                 }
             }
@@ -502,7 +502,7 @@ namespace MitaRix.CanteenPos
                 }
                 catch (Exception ex)
                 {
-                    KioskLogger.Warning("canteen_pos_staff_wallet_status_failed", "Personel bakiyesi tazelenemedi, yerel bakiye kullanılıyor.", ex: ex);
+                    KioskLogger.Warning("canteen_pos_staff_wallet_status_failed", "Personel bakiyesi tazelenemedi, yerel bakiye kullanılıyor.", exception: ex);
                 }
             }
 

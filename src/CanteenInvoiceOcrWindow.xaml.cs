@@ -13,8 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using MitaRix.Models;
-using MitaRix.Services;
 
 namespace MitaRix.CanteenPos;
 

@@ -7,9 +7,6 @@
  */
 using System.Windows;
 using System.Windows.Input;
-using MitaRix.Configuration;
-using MitaRix.Models;
-using MitaRix.Services;
 
 namespace MitaRix.CanteenPos;
 

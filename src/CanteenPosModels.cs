@@ -23,6 +23,10 @@ public enum CanteenSyncStepState
 
 public enum CanteenConnectionState
 {
+    /// <summary>
+    /// Before the sync service's first ping has answered.
+    /// </summary>
+    Connecting,
     InitialSyncing,
     Online,
     Unstable,

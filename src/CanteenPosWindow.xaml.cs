@@ -11,16 +11,12 @@
  */
 using System.Collections.Concurrent;
 using MitaRix.CanteenPos;
-using MitaRix.Kiosk.Configuration;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using MitaRix.Shared.Contracts.Canteen;
-using MitaRix.Kiosk.Connectivity;
-using MitaRix.Kiosk.Diagnostics;
 
 namespace MitaRix.CanteenPos;
 
@@ -1617,7 +1613,7 @@ public partial class CanteenPosWindow : Window
                 var cardTotal = _cart.Sum(x => x.LineTotal);
                 var cardMessage = $"Kredi kartı POS cihazından {cardTotal:0.00} ₺ tahsil edildi mi?";
                 var ok = CanteenConfirm.Ask(this, cardMessage, "Kredi Kartı Ödemesi",
-                    kind: CanteenNotifyKind.Info, yesLabel: "Evet", noLabel: "Hayır");
+                    kind: CanteenNotifyKind.Info, confirmText: "Evet", cancelText: "Hayır");
                 if (!ok) return;
                 BtnCheckout.IsEnabled = false;
                 try { await CompleteSaleAsync("Card"); } finally { UpdateCheckoutButtonState(); }
@@ -1675,7 +1671,7 @@ public partial class CanteenPosWindow : Window
             {
                 var warnMsg = "Kısıtlanan ürünler: " + string.Join(", ", restricted) + ".\n\nYine de satışa devam edilsin mi?";
                 var proceed = CanteenConfirm.Ask(this, warnMsg, "Kısıtlı Ürün Uyarısı",
-                    kind: CanteenNotifyKind.Warning, yesLabel: "Evet", noLabel: "Hayır");
+                    kind: CanteenNotifyKind.Warning, confirmText: "Evet", cancelText: "Hayır");
                 if (!proceed) return;
             }
         }

@@ -1,6 +1,6 @@
 /*
  * Keeps the till's local data in step with the server and tracks connection health. A 3-second
- * heartbeat pings the API and moves the shared connection state between Stable, Unstable, Offline
+ * heartbeat pings the API and moves the shared connection state between Online, Unstable, Offline
  * and InitialSyncing. When connectivity returns, the heartbeat starts a sync cycle straight away.
  * Both the sync timer and that trigger run RunSyncCycleAsync. It first sends queued offline sales
  * and wallet operations, then replaces categories, products, students and staff in the local
@@ -19,7 +19,7 @@ public sealed class CanteenSyncService : IDisposable
     private const int HeartbeatIntervalSeconds = 3;
     /// <summary>
     /// A reachable server whose ping round trip, in milliseconds, is at or above this value counts
-    /// as Unstable rather than Stable.
+    /// as Unstable rather than Online.
     /// </summary>
     private const long UnstableLatencyThresholdMs = 1500;
     private readonly CanteenApiClient _api;
@@ -62,10 +62,19 @@ public sealed class CanteenSyncService : IDisposable
     }
     private readonly List<CanteenSyncStep> _syncSteps;
 
+    public CanteenSyncService(CanteenApiClient api, CanteenPosDb db)
+    {
+        _api = api;
+        _db = db;
+        _syncSteps = [new("Bekleyen satışlar"), new("Bekleyen bakiye işlemleri"), new("Kategoriler"), new("Ürünler"), new("Öğrenciler"), new("Personel")];
+        _heartbeatTimer = new System.Threading.Timer(_ => _ = RunHeartbeatAsync(), null, Timeout.Infinite, Timeout.Infinite);
+        _syncTimer = new System.Threading.Timer(_ => _ = RunSyncCycleAsync(), null, Timeout.Infinite, Timeout.Infinite);
+    }
+
     /// <summary>
     /// InitialSyncing counts as not online, even though the server answered.
     /// </summary>
-    public bool IsOnline => _state is CanteenConnectionState.Stable or CanteenConnectionState.Unstable;
+    public bool IsOnline => _state is CanteenConnectionState.Online or CanteenConnectionState.Unstable;
     public CanteenConnectionState State => _state;
 
     public void Start()
@@ -106,7 +115,7 @@ public sealed class CanteenSyncService : IDisposable
                 _consecutiveFailures = 0;
                 next = latencyMs >= UnstableLatencyThresholdMs
                     ? CanteenConnectionState.Unstable
-                    : CanteenConnectionState.Stable;
+                    : CanteenConnectionState.Online;
             }
             else
             {
@@ -133,7 +142,7 @@ public sealed class CanteenSyncService : IDisposable
                 ConnectionStateChanged?.Invoke(_state);
             }
 
-            // Example: two missed pings set Offline. The next success sets Stable or
+            // Example: two missed pings set Offline. The next success sets Online or
             // InitialSyncing and becameOnline is true, so queued items go out without waiting for
             // the timer. The second clause also fires on the first successful ping after startup.
             // The task is not awaited.

@@ -94,7 +94,7 @@ public static class UpdaterService
         }
         catch (Exception ex)
         {
-            KioskLogger.Warning("update_check_failed", "Güncelleme kontrolü başarısız.", exceptionDetail: ex);
+            KioskLogger.Warning("update_check_failed", "Güncelleme kontrolü başarısız.", exception: ex);
         }
     }
 
@@ -167,7 +167,7 @@ public static class UpdaterService
             if (!await UpdateIntegrityVerifier.VerifySha512Async(tempExe, expectedSha512))
             {
                 KioskLogger.Error("update_integrity_failed", "İndirilen güncellemenin SHA-512 doğrulaması başarısız.",
-                    context: new { TargetVersion = newVersion.ToString(), DownloadUrl = KioskLogger.SanitizeUrl(downloadUrl) });
+                    properties: new { TargetVersion = newVersion.ToString(), DownloadUrl = KioskLogger.SanitizeUrl(downloadUrl) });
                 throw new InvalidDataException("Güncelleme paketinin güvenlik doğrulaması başarısız. Paket çalıştırılmadı.");
             }
 
