@@ -103,29 +103,36 @@ public class TillSyncTests : StubServerTest
     [Fact]
     public async Task QueueDrain_StopsAtAFailedCall_AndRetriesThatSaleOnTheNextCycle()
     {
-        var (api, login) = await LoginAsync();
+        var (api, _) = await LoginAsync();
         var db = NewDb(State.SchoolId);
-        var first = QueueSale(db, Sale("Cash", null, (WaterId, 1)));
-        QueueSale(db, Sale("Cash", null, (AyranId, 1)));
-        api.SetBearerToken("gecersiz");
-        api.SetRefreshToken(null);
+        var failing = QueueSale(db, Sale("Cash", null, (AyranId, 1)));
+        QueueSale(db, Sale("Cash", null, (WaterId, 1)));
+        // A hole in the server's product list after the water makes looking up the ayran throw
+        // there (500), until the test removes it.
+        State.Products.Insert(1, null!);
         using var sync = new CanteenSyncService(api, db);
-        var firstCycleFailed = new TaskCompletionSource<bool>();
-        var drained = new TaskCompletionSource<bool>();
+        var firstDrainDone = new TaskCompletionSource<bool>();
+        var catalogUpdated = new TaskCompletionSource<bool>();
         sync.SyncStepsChanged += () =>
         {
-            if (sync.LastSyncSteps[2].State == CanteenSyncStepState.Failed) firstCycleFailed.TrySetResult(true);
+            if (sync.LastSyncSteps[1].State != CanteenSyncStepState.Pending) firstDrainDone.TrySetResult(true);
         };
-        sync.SalesDrained += () => drained.TrySetResult(true);
+        sync.CatalogUpdated += () => catalogUpdated.TrySetResult(true);
 
         sync.Start();
-        await Within(firstCycleFailed);
-        Assert.Equal(first, db.GetPendingSales()[0].ClientId);
+        await Within(firstDrainDone);
+        Assert.Equal(failing, db.GetPendingSales()[0].ClientId);
         Assert.Equal(2, db.GetPendingSalesCount());
         Assert.Empty(State.Sales);
 
-        api.SetBearerToken(login.AccessToken);
-        await Within(drained);
+        State.Products.RemoveAt(1);
+        await Within(catalogUpdated);
+        // The next cycle, run as the diagnostics window's retry runs it, once the first has ended.
+        for (var tries = 0; tries < 50 && db.GetPendingSalesCount() > 0; tries++)
+        {
+            await sync.RunSyncCycleAsync();
+            await Task.Delay(100);
+        }
 
         Assert.Equal(0, db.GetPendingSalesCount());
         Assert.Equal(2, State.Sales.Count);
