@@ -131,8 +131,6 @@ public partial class CanteenManagementWindow : Window
         ProductList.ItemsSource = _products;
     });
 
-    private async void OnReloadProductsClicked(object sender, RoutedEventArgs e) => await LoadProductsAsync();
-
     private async void OnNewProductClicked(object sender, RoutedEventArgs e) => await EditProductAsync(null);
 
     private async void OnEditProductClicked(object sender, RoutedEventArgs e)
@@ -239,8 +237,6 @@ public partial class CanteenManagementWindow : Window
         CategoryList.ItemsSource = await _api.GetCategoriesAsync();
     });
 
-    private async void OnReloadCategoriesClicked(object sender, RoutedEventArgs e) => await LoadCategoriesAsync();
-
     private async void OnNewCategoryClicked(object sender, RoutedEventArgs e) => await EditCategoryAsync(null);
 
     private async void OnEditCategoryClicked(object sender, RoutedEventArgs e)
@@ -285,8 +281,6 @@ public partial class CanteenManagementWindow : Window
             },
             s.IsVoided ? "İptal edildi" : "Tamamlandı")).ToList();
     });
-
-    private async void OnReloadSalesClicked(object sender, RoutedEventArgs e) => await LoadSalesAsync();
 
     private void OnShowReceiptClicked(object sender, RoutedEventArgs e)
     {
