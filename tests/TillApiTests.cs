@@ -175,7 +175,9 @@ public class TillApiTests : StubServerTest
         Assert.True(ocrOk);
         var item = Assert.Single(ocr!.Items);
         Assert.Equal(("Meyve Suyu", 18.5m, 24), (item.Name, item.Price, item.StockQuantity));
-        Assert.Empty(imageOk ? imageOnly!.Items : new());
+        Assert.True(imageOk);
+        Assert.Empty(imageOnly!.Items);
+        Assert.NotNull(imageOnly.ErrorMessage);
         Assert.True(uploadOk);
         using var http = new HttpClient();
         Assert.Equal(new byte[] { 1, 2, 3 }, await http.GetByteArrayAsync(imageUrl));
