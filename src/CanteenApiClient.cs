@@ -46,7 +46,26 @@ public sealed class CanteenApiClient : IDisposable
     public void SetRefreshToken(string? refreshToken) => _refreshToken = refreshToken;
 
     /// <summary>SignalR bağlantısı her bağlanışta güncel (yenilenmiş olabilecek) token'ı buradan alır.</summary>
-    public Task<string?> GetSessionAccessTokenAsync() => Task.FromResult(_accessToken);
+    /// <remarks>
+    /// With a refresh token held, one authenticated call goes first, so an expired token is
+    /// refreshed on its 401; a server that cannot be reached leaves the stored token.
+    /// </remarks>
+    public async Task<string?> GetSessionAccessTokenAsync()
+    {
+        if (!string.IsNullOrEmpty(_refreshToken))
+        {
+            try
+            {
+                await GetMeAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                // Unreachable, or the session ended (SessionExpired is raised): the stored token.
+            }
+        }
+
+        return _accessToken;
+    }
 
     #region Oturum
 

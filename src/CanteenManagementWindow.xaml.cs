@@ -1,8 +1,9 @@
 /*
  * The till's management window: one tab per part (products, categories, sales, balance report),
  * each shown only when the session holds that part's permission. The lists come from the server,
- * and every change goes through one of the management dialogs and the API client; the local cache
- * is left to the till's next sync, and the till re-renders its catalogue when this window closes.
+ * and every change goes through one of the management dialogs and the API client. After each change
+ * the cached categories and products in the local database are refreshed from the server, so the
+ * till's re-render of its catalogue when this window closes shows them without waiting for a sync.
  * RunAsync logs and shows any exception and Refused shows a server's refusal, so each handler only
  * lists its own steps.
  */
@@ -28,6 +29,7 @@ public partial class CanteenManagementWindow : Window
         ["Tür", "Ad Soyad", "Numara / Görev", "Sınıf / Birim", "Bakiye"];
 
     private readonly CanteenApiClient _api;
+    private readonly CanteenPosDb _db;
     /// <summary>The last loaded lists; the CSV exports write these, as shown.</summary>
     private List<CanteenProductAdminDto> _products = new();
     private List<CanteenSaleListItemDto> _sales = new();
@@ -38,12 +40,14 @@ public partial class CanteenManagementWindow : Window
     private sealed record SaleRow(CanteenSaleListItemDto Sale, string Date, string Payment, string Status);
 
     /// <summary>
-    /// The local database is not written here (the till's sync refreshes it), so db is not kept.
+    /// db is the till's local database; its cached categories and products are refreshed here
+    /// after each change (see RefreshCacheAsync).
     /// </summary>
     public CanteenManagementWindow(CanteenApiClient api, CanteenPosDb db, CanteenSession session)
     {
         InitializeComponent();
         _api = api;
+        _db = db;
         // Bound prices format with the till's culture, like the texts the other windows build.
         Language = XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag);
 
@@ -107,6 +111,16 @@ public partial class CanteenManagementWindow : Window
     }
 
     /// <summary>
+    /// Replaces the cached categories and products with the server's, as the sync's catalogue steps
+    /// do; awaited after each change, so the cache is current when the till re-renders on close.
+    /// </summary>
+    private Task RefreshCacheAsync() => RunAsync("canteen_pos_management_cache_refresh_failed", async () =>
+    {
+        _db.ReplaceCategories(await _api.GetCategoriesAsync());
+        _db.ReplaceProducts(await _api.GetProductsAsync());
+    });
+
+    /// <summary>
     /// Asks where to save and writes the file there; a cancelled dialog writes nothing.
     /// </summary>
     private Task ExportCsvAsync(string baseName, string eventName, Action<string> write)
@@ -158,6 +172,7 @@ public partial class CanteenManagementWindow : Window
 
         CanteenNotify.Success(this, dialog.ProductId is null ? "Ürün eklendi." : "Ürün güncellendi.");
         await LoadProductsAsync();
+        await RefreshCacheAsync();
     });
 
     private async void OnAdjustStockClicked(object sender, RoutedEventArgs e)
@@ -177,6 +192,7 @@ public partial class CanteenManagementWindow : Window
 
             CanteenNotify.Success(this, $"{product.Name} stoğu güncellendi.");
             await LoadProductsAsync();
+            await RefreshCacheAsync();
         });
     }
 
@@ -218,6 +234,7 @@ public partial class CanteenManagementWindow : Window
                 ? $"{rows.Count} ürün aktarıldı."
                 : $"Aktarım tamamlandı: {report.Created} yeni, {report.Updated} güncellendi, {report.Skipped} atlandı.");
             await LoadProductsAsync();
+            await RefreshCacheAsync();
         });
     }
 
@@ -227,7 +244,10 @@ public partial class CanteenManagementWindow : Window
             var dialog = new CanteenInvoiceOcrWindow(_api) { Owner = this };
             dialog.ShowDialog();
             if (dialog.Applied)
+            {
                 await LoadProductsAsync();
+                await RefreshCacheAsync();
+            }
         });
 
     // ─── Kategoriler ───────────────────────────────────────────────────
@@ -261,6 +281,7 @@ public partial class CanteenManagementWindow : Window
 
             CanteenNotify.Success(this, dialog.CategoryId is null ? "Kategori eklendi." : "Kategori güncellendi.");
             await LoadCategoriesAsync();
+            await RefreshCacheAsync();
         });
     }
 

@@ -18,15 +18,12 @@ public static class OpenFoodFactsClient
         Timeout = TimeSpan.FromSeconds(8)
     };
 
-    /// <summary>The food database's address; tests point it at the stand-in server.</summary>
-    public static string BaseUrl { get; set; } = "https://world.openfoodfacts.org/";
-
     /// <summary>Ürün adı + varsa görsel URL'i döner; ürün bulunamazsa veya hata olursa (null, null).</summary>
     public static async Task<(string? Name, string? ImageUrl)> LookupAsync(string barcode, CancellationToken ct = default)
     {
         try
         {
-            var url = BaseUrl.TrimEnd('/') + "/api/v2/product/"
+            var url = ConfigService.Load().FoodDatabaseUrl.TrimEnd('/') + "/api/v2/product/"
                 + Uri.EscapeDataString(barcode)
                 + ".json?fields=product_name,product_name_tr,brands,image_front_url,image_url";
 

@@ -110,9 +110,14 @@ public class ShellTests
 
 public class UpdateSiteTests : StubServerTest
 {
+    private static readonly string PackageFile = Path.GetTempFileName();
+
+    protected override string[] StubArgs => ["--Stub:UpdatePackage", PackageFile, "--Stub:UpdateVersion", "9.0.0"];
+
     [Fact]
     public async Task UpdateCheck_FetchesTheManifestThroughTheLoggingHandler_AndThePackageMatchesItsDigest()
     {
+        await File.WriteAllTextAsync(PackageFile, "yeni sürümün exe dosyası");
         ConfigService.Save(new AppConfig { UpdateUrl = BaseUrl + "/downloads/latest.yml" });
         var manifestUrl = UpdaterService.ResolveUpdateManifestUrl(ConfigService.Load().UpdateUrl);
         using var client = new HttpClient(new LoggingHttpMessageHandler());
@@ -122,6 +127,8 @@ public class UpdateSiteTests : StubServerTest
         await File.WriteAllBytesAsync(package, await client.GetByteArrayAsync(manifestUrl[..(manifestUrl.LastIndexOf('/') + 1)] + manifest["path"]));
 
         Assert.True(Version.Parse(manifest["version"]) > typeof(UpdaterService).Assembly.GetName().Version);
+        Assert.Equal(Path.GetFileName(PackageFile), manifest["path"]);
+        Assert.Equal("yeni sürümün exe dosyası", await File.ReadAllTextAsync(package));
         Assert.True(await UpdateIntegrityVerifier.VerifySha512Async(package, manifest["sha512"]));
         var log = string.Join("\n", Directory.GetFiles(KioskLogger.LogFolder).SelectMany(File.ReadAllLines));
         Assert.Contains("latest.yml", log);

@@ -23,10 +23,11 @@ public abstract class StubServerTest : IAsyncLifetime
     protected string BaseUrl = "";
 
     protected virtual TimeSpan? AccessTokenLifetime => null;
+    protected virtual string[]? StubArgs => null;
 
     public async Task InitializeAsync()
     {
-        Server = StubServer.Build("http://127.0.0.1:0", accessTokenLifetime: AccessTokenLifetime);
+        Server = StubServer.Build("http://127.0.0.1:0", accessTokenLifetime: AccessTokenLifetime, args: StubArgs);
         await Server.StartAsync();
         BaseUrl = Server.Urls.First();
     }

@@ -162,7 +162,12 @@ public class TillApiTests : StubServerTest
         File.WriteAllText(csv, "Ürün Adı;Kategori;Barkod;Satış Fiyatı;Maliyet;Stok\nAyran;İçecekler;8690000000028;16;8;5\nKurabiye;Unlu Mamuller;;9;4;12\n", new UTF8Encoding(true));
 
         var (importOk, report, _) = await api.BulkImportProductsAsync(CanteenCsv.ParseImport(csv, out var errors));
-        var (ocrOk, ocr, _) = await api.ParseInvoiceOcrAsync(Encoding.UTF8.GetBytes("Meyve Suyu;İçecekler;8690000000103;18.5;11;24\n"), "fatura.txt", "text/plain");
+        using var pdf = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+        var page = pdf.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
+        var font = pdf.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
+        page.AddText("Meyve Suyu;Icecekler;8690000000103;18.5;11;24", 12, new(50, 700), font);
+        page.AddText("Tost;Sandvicler;;25;12;6", 12, new(50, 680), font);
+        var (ocrOk, ocr, _) = await api.ParseInvoiceOcrAsync(pdf.Build(), "fatura.pdf", "application/pdf");
         var (imageOk, imageOnly, _) = await api.ParseInvoiceOcrAsync(new byte[] { 0xFF, 0xD8 }, "fatura.jpg", "image/jpeg");
         var (uploadOk, imageUrl, _) = await api.UploadProductImageAsync(new byte[] { 1, 2, 3 }, "elma.png", "image/png");
 
@@ -173,8 +178,7 @@ public class TillApiTests : StubServerTest
         Assert.Equal((16m, 55), products.Where(p => p.Name == "Ayran").Select(p => (p.Price, p.StockQuantity)).Single());
         Assert.Contains(products, p => p.Name == "Kurabiye" && p.CategoryName == "Unlu Mamuller");
         Assert.True(ocrOk);
-        var item = Assert.Single(ocr!.Items);
-        Assert.Equal(("Meyve Suyu", 18.5m, 24), (item.Name, item.Price, item.StockQuantity));
+        Assert.Equal([("Meyve Suyu", 18.5m, 24), ("Tost", 25m, 6)], ocr!.Items.Select(i => (i.Name, i.Price, i.StockQuantity)));
         Assert.True(imageOk);
         Assert.Empty(imageOnly!.Items);
         Assert.NotNull(imageOnly.ErrorMessage);
@@ -186,7 +190,7 @@ public class TillApiTests : StubServerTest
     [Fact]
     public async Task FoodLookup_PrefersTurkishNameAddsBrandAndMakesImageHttps()
     {
-        OpenFoodFactsClient.BaseUrl = BaseUrl;
+        ConfigService.Save(new AppConfig { FoodDatabaseUrl = BaseUrl });
 
         var known = await OpenFoodFactsClient.LookupAsync("8690000000035");
         var plain = await OpenFoodFactsClient.LookupAsync("8690000000011");
@@ -226,6 +230,22 @@ public class TillTokenRefreshTests : StubServerTest
     protected override TimeSpan? AccessTokenLifetime => TimeSpan.FromMilliseconds(300);
 
     [Fact]
+    public async Task CardScanHub_StartedAfterTheAccessTokenExpired_StillReceivesScans()
+    {
+        var (api, login) = await LoginAsync();
+        var received = new TaskCompletionSource<string>();
+        await Task.Delay(500);
+        await using var signalR = new CanteenSignalRClient(BaseUrl, api.GetSessionAccessTokenAsync, login.SchoolId);
+        signalR.CardScanReceived += uid => received.TrySetResult(uid);
+        await signalR.StartAsync();
+
+        using var gate = new HttpClient { BaseAddress = new Uri(BaseUrl) };
+        (await gate.PostAsJsonAsync("api/gate/scan", new { cardUid = "04A1B2C3" })).EnsureSuccessStatusCode();
+
+        Assert.Equal("04A1B2C3", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task ExpiredToken_IsRefreshedOnce_ThenARefusedRefreshRaisesSessionExpired()
     {
         var (api, login) = await LoginAsync();
@@ -242,7 +262,8 @@ public class TillTokenRefreshTests : StubServerTest
         var pair = Assert.Single(refreshed);
         Assert.NotEqual(login.AccessToken, pair.Access);
         Assert.NotEqual(login.RefreshToken, pair.Refresh);
-        Assert.Equal(pair.Access, await api.GetSessionAccessTokenAsync());
+        var handedOut = await api.GetSessionAccessTokenAsync();
+        Assert.Equal(refreshed[^1].Access, handedOut);
         Assert.Equal(pair.Refresh, session.RefreshToken);
 
         api.SetRefreshToken(login.RefreshToken);

@@ -32,6 +32,11 @@ public sealed class AppConfig
     public string UpdateUrl { get; set; } = string.Empty;
 
     /// <summary>
+    /// The food database the till looks barcodes up in.
+    /// </summary>
+    public string FoodDatabaseUrl { get; set; } = "https://world.openfoodfacts.org/";
+
+    /// <summary>
     /// Blank means the default printer.
     /// </summary>
     public string CanteenPosPrinterName { get; set; } = string.Empty;

@@ -172,10 +172,13 @@ public static class UpdaterService
             }
 
             var currentExe = GetCurrentExePath();
+            // The program's own arguments go on the restart, so the till (--canteen-pos) comes back
+            // as the till.
+            var arguments = string.Concat(Environment.GetCommandLineArgs().Skip(1).Select(a => $" \"{a}\""));
             var batchPath = Path.Combine(Path.GetTempPath(), "schooly_update.bat");
             // The copy is retried once a second for up to 15 attempts while this process still
-            // holds the executable. Either way the app is relaunched, then the temp package and
-            // the script itself are deleted.
+            // holds the executable. Either way the app is relaunched with its arguments, then the
+            // temp package and the script itself are deleted.
             var batchContent =
                 $"@echo off\n" +
                 $"echo MitaRix guncelleniyor, lutfen bekleyin...\n" +
@@ -188,11 +191,11 @@ public static class UpdaterService
                 $"timeout /t 1 /nobreak > nul\n" +
                 $"goto copyloop\n" +
                 $":copied\n" +
-                $"start \"\" \"{currentExe}\"\n" +
+                $"start \"\" \"{currentExe}\"{arguments}\n" +
                 $"goto cleanup\n" +
                 $":copyfailed\n" +
                 $"echo Guncelleme kopyalanamadi, mevcut surum yeniden baslatiliyor.\n" +
-                $"start \"\" \"{currentExe}\"\n" +
+                $"start \"\" \"{currentExe}\"{arguments}\n" +
                 $":cleanup\n" +
                 $"del \"{tempExe}\" 2>nul\n" +
                 $"del \"%~0\"";

@@ -4,6 +4,8 @@
  * reader, all under api/canteen. Refusals are {"error": "..."} in Turkish.
  */
 using System.Globalization;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using static SchoolServerStub.StubServer;
 
 namespace SchoolServerStub;
@@ -321,19 +323,38 @@ internal static class CanteenRoutes
             return Results.Ok(new { url = $"{request.Scheme}://{request.Host}/uploads/{name}" });
         }).Need(productsWrite);
 
-        // No OCR engine runs here: a text file's "name;category;barcode;price;cost;stock" lines are read instead.
+        // No OCR engine runs here, so images are refused: a PDF's text (or a text file) is read instead,
+        // one "name;category;barcode;price;cost;stock" line per product.
         api.MapPost("/invoice-ocr", async (HttpRequest request) =>
         {
             if (await UploadedFile(request) is not { } file) return Error("Yüklenecek dosya bulunamadı.");
             var items = new List<object>();
             var warnings = new List<string>();
-            if (file.ContentType.StartsWith("image/") || file.ContentType.Contains("pdf"))
+            if (file.ContentType.StartsWith("image/"))
             {
                 warnings.Add("Bu sunucu görsel ya da PDF faturaları okuyamıyor; satırları metin dosyası olarak yükleyin.");
                 return Results.Ok(new { items, warnings, errorMessage = warnings[0] });
             }
 
-            var lines = (await new StreamReader(file.OpenReadStream()).ReadToEndAsync()).Split('\n');
+            string text;
+            if (file.ContentType.Contains("pdf"))
+            {
+                try
+                {
+                    using var pdf = PdfDocument.Open(file.OpenReadStream());
+                    text = string.Join('\n', pdf.GetPages().Select(page => ContentOrderTextExtractor.GetText(page)));
+                }
+                catch (Exception)
+                {
+                    return Results.Ok(new { items, warnings, errorMessage = "PDF dosyası okunamadı." });
+                }
+            }
+            else
+            {
+                text = await new StreamReader(file.OpenReadStream()).ReadToEndAsync();
+            }
+
+            var lines = text.Split('\n');
             var inv = CultureInfo.InvariantCulture;
             for (var i = 0; i < lines.Length; i++)
             {

@@ -104,12 +104,6 @@ public sealed class StubSale
     [JsonIgnore] public StubStaff? WalletStaff { get; set; }
 }
 
-public sealed class StubUpdate
-{
-    public string Version { get; set; } = "1.0.0";
-    public string Path { get; set; } = "MitaRix.exe";
-}
-
 public sealed class StubState
 {
     private sealed record Session(string Username, DateTime ExpiresAt, string RefreshToken);
@@ -120,7 +114,6 @@ public sealed class StubState
     public List<StubProduct> Products { get; set; } = new();
     public List<StubStudent> Students { get; set; } = new();
     public List<StubStaff> Staff { get; set; } = new();
-    public StubUpdate Update { get; set; } = new();
     [JsonIgnore] public List<StubSale> Sales { get; } = new();
     /// <summary>First answer given for each offline client id ("sale:..." / "deposit:..."), so a repeat is applied once.</summary>
     [JsonIgnore] public Dictionary<string, object> OfflineResults { get; } = new();
