@@ -238,6 +238,11 @@ public partial class MainWindow : Window
     /// </summary>
     private bool _isFullscreen = true;
     /// <summary>
+    /// The id of the control-bar script registered at start, built with the flags of that time.
+    /// ReloadPage removes it, so a changed flag is not overridden by the old bar.
+    /// </summary>
+    private string? _kioskControlsScriptId;
+    /// <summary>
     /// Keyed by "METHOD|uri". A queue is kept per key because the same URL can be in flight several
     /// times, and responses are matched to requests in first-in, first-out order.
     /// </summary>
@@ -319,7 +324,8 @@ public partial class MainWindow : Window
             WebView.CoreWebView2.Settings.IsStatusBarEnabled = false;
             WebView.CoreWebView2.Settings.IsZoomControlEnabled = false;
 
-            // Exposed to page script under the names "schooly" and "schoolySqlite".
+            // Exposed to page script under the names "schooly" and "schoolySqlite", on pages of the
+            // configured site only (OnNavigationStarting).
             var bridge = new SchoolyBridge(this);
             WebView.CoreWebView2.AddHostObjectToScript("schooly", bridge);
 
@@ -336,12 +342,12 @@ public partial class MainWindow : Window
                 }
             };
 
-            // Registered for every future document. OnNavigationCompleted also runs it in the
-            // current document, and its id check and interval flag make that second run add
-            // nothing.
+            // Registered for every future document until ReloadPage removes it.
+            // OnNavigationCompleted also runs it in the current document, and its id check and
+            // interval flag make that second run add nothing.
             if (_config.ShowKioskControls)
             {
-                await WebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
+                _kioskControlsScriptId = await WebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                     GetKioskControlsScript());
             }
 
@@ -542,8 +548,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Rereads the config from ConfigService, applies the devtools flags to an existing
-    /// CoreWebView2 and navigates to EffectiveUrl again. A changed URL or flag takes effect without
-    /// a restart. The null check lets this run before the WebView is ready.
+    /// CoreWebView2 and navigates to EffectiveUrl again, or reloads it when the view is already
+    /// there. A changed URL or flag takes effect without a restart: the control bar registered at
+    /// start is removed, and OnNavigationCompleted builds it with the current flags. The null check
+    /// lets this run before the WebView is ready.
     /// </summary>
     public void ReloadPage()
     {
@@ -555,8 +563,20 @@ public partial class MainWindow : Window
                 _config.AllowDevTools;
             WebView.CoreWebView2.Settings.AreDevToolsEnabled =
                 _config.AllowDevTools;
+            if (_kioskControlsScriptId != null)
+            {
+                WebView.CoreWebView2.RemoveScriptToExecuteOnDocumentCreated(_kioskControlsScriptId);
+                _kioskControlsScriptId = null;
+            }
         }
         string url = _config.EffectiveUrl;
+        // Setting Source to the address it already has starts no navigation, so the page is
+        // reloaded instead.
+        if (WebView.CoreWebView2 != null && WebView.Source == new Uri(url))
+        {
+            WebView.CoreWebView2.Reload();
+            return;
+        }
         WebView.Source = new Uri(url);
     }
 
@@ -666,14 +686,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Makes the WebView visible at the start of every navigation. The URL is logged through
-    /// SanitizeUrl.
+    /// Makes the WebView visible at the start of every navigation. The host objects ("schooly",
+    /// "schoolySqlite") are allowed only when the new page is on the configured site's origin, so a
+    /// link or redirect to another origin gets neither bridge; a setting changed here applies to
+    /// this navigation. The URL is logged through SanitizeUrl.
     /// </summary>
     private void OnNavigationStarting(
         object sender,
         CoreWebView2NavigationStartingEventArgs e)
     {
         WebView.Visibility = Visibility.Visible;
+        WebView.CoreWebView2.Settings.AreHostObjectsAllowed = IsConfiguredSiteOrigin(e.Uri);
         KioskLogger.Info("navigation_started", "Sayfa navigasyonu başladı.", new
         {
             navigationId = e.NavigationId,

@@ -75,10 +75,11 @@ public static class UpdaterService
             }
 
                 // The dialog and the progress window must be created on the UI thread, because
-                // this check may run elsewhere.
+                // this check may run elsewhere. The lambda's task is awaited too, so its errors
+                // reach the catch below.
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
-                    var result = MessageBox.Show(owner,
+                    var result = ShowMessage(owner,
                         $"MitaRix için yeni bir güncelleme mevcut (v{remoteVersion}).\n" +
                         $"Şimdi indirmek ve güncellemek ister misiniz?",
                         "Schooly Güncelleme Mevcut",
@@ -90,7 +91,7 @@ public static class UpdaterService
                     {
                         await DownloadAndInstallAsync(yaml, remoteVersion, latestYmlUrl, owner);
                     }
-                });
+                }).Task.Unwrap();
         }
         catch (Exception ex)
         {
@@ -128,10 +129,11 @@ public static class UpdaterService
         var downloadBaseUrl = latestYmlUrl[..(latestYmlUrl.LastIndexOf('/') + 1)];
         var downloadUrl = downloadBaseUrl + installerFileName;
         var tempExe = Path.Combine(Path.GetTempPath(), $"MitaRix_{newVersion}.exe");
+        DownloadProgressWindow? progress = null;
 
         try
         {
-            var progress = new DownloadProgressWindow(owner);
+            progress = new DownloadProgressWindow(owner);
             progress.Show();
 
             using var downloadClient = new HttpClient(new LoggingHttpMessageHandler());
@@ -163,6 +165,7 @@ public static class UpdaterService
             // Both streams are disposed before hashing, so the file is flushed and no longer
             // locked when it is reopened.
             progress.Close();
+            progress = null;
 
             if (!await UpdateIntegrityVerifier.VerifySha512Async(tempExe, expectedSha512))
             {
@@ -179,8 +182,12 @@ public static class UpdaterService
             // The copy is retried once a second for up to 15 attempts while this process still
             // holds the executable. Either way the app is relaunched with its arguments, then the
             // temp package and the script itself are deleted.
+            // cmd reads the script in its console code page: the first line switches it to UTF-8,
+            // which the script is written in (without a byte-order mark, which would break the
+            // first line), so paths with Turkish letters are read as they are.
             var batchContent =
                 $"@echo off\n" +
+                $"chcp 65001 >nul\n" +
                 $"echo MitaRix guncelleniyor, lutfen bekleyin...\n" +
                 $"set RETRIES=0\n" +
                 $":copyloop\n" +
@@ -199,9 +206,9 @@ public static class UpdaterService
                 $":cleanup\n" +
                 $"del \"{tempExe}\" 2>nul\n" +
                 $"del \"%~0\"";
-            await File.WriteAllTextAsync(batchPath, batchContent, Encoding.UTF8);
+            await File.WriteAllTextAsync(batchPath, batchContent, new UTF8Encoding(false));
 
-            MessageBox.Show(owner, "MitaRix güncellemesi indirildi!\nUygulama yeniden başlatılıyor.",
+            ShowMessage(owner, "MitaRix güncellemesi indirildi!\nUygulama yeniden başlatılıyor.",
                 "İndirme Tamamlandı", MessageBoxButton.OK, MessageBoxImage.Information);
 
             // The script starts only after the user closes the dialog. Shutdown then releases the
@@ -218,13 +225,27 @@ public static class UpdaterService
         {
             KioskLogger.Error("update_download_failed", "Güncelleme indirilemedi veya kurulamadı.", ex,
                 new { TargetVersion = newVersion.ToString(), ManifestUrl = KioskLogger.SanitizeUrl(latestYmlUrl) });
-            MessageBox.Show(owner, $"Schooly güncellemesi indirilemedi:\n{ex.Message}",
+            // A failed download leaves the progress window open; it closes here.
+            progress?.Close();
+            ShowMessage(owner, $"Schooly güncellemesi indirilemedi:\n{ex.Message}",
                 "İndirme Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
             // Removes a partial or rejected package so a later attempt with the same version
             // starts clean.
             if (File.Exists(tempExe))
                 File.Delete(tempExe);
         }
+    }
+
+    /// <summary>
+    /// The owner-taking MessageBox overload rejects a null window, so without an owner the box is
+    /// shown on its own.
+    /// </summary>
+    private static MessageBoxResult ShowMessage(Window? owner, string text, string caption,
+        MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult = MessageBoxResult.None)
+    {
+        return owner is null
+            ? MessageBox.Show(text, caption, button, icon, defaultResult)
+            : MessageBox.Show(owner, text, caption, button, icon, defaultResult);
     }
 
     private static string GetCurrentExePath()
