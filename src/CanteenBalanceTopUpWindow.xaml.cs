@@ -32,6 +32,12 @@ namespace MitaRix.CanteenPos
         /// never leaves scanning blocked.
         /// </summary>
         private bool _resolvingCard;
+        /// <summary>
+        /// Set while the submit request awaits the server, so a card scan, the clear button or a
+        /// mode button cannot change the person or the mode the request was sent for, which the
+        /// result and the offline fallback read afterwards; it is reset in finally.
+        /// </summary>
+        private bool _submitting;
 
         /// <summary>
         /// Selects between deposit and deduction. It is compared as a raw string throughout, and
@@ -384,13 +390,15 @@ namespace MitaRix.CanteenPos
 
         /// <summary>
         /// Resets both selections and the limit fields before showing the student, so nothing from
-        /// a previous person survives. The cached balance appears at once and is replaced on screen
-        /// by the server's wallet status when online; a failed or skipped status call keeps it and
-        /// marks the limit unknown. The amount is reset after the await, so keys pressed while
+        /// a previous person survives. The cached balance appears at once and is replaced by the
+        /// server's wallet status when online, in the student object too, so the preview and the
+        /// offline fallback start from it; a failed or skipped status call keeps it and marks the
+        /// limit unknown. The amount is reset after the await, so keys pressed while
         /// waiting are discarded.
         /// </summary>
         private async Task SelectStudentAsync(StudentListItemDto student)
         {
+            if (_submitting) return;
             _selected = student;
             _selectedStaff = null;
             _selectedDailyLimit = null;
@@ -421,6 +429,7 @@ namespace MitaRix.CanteenPos
                     var status = await _api.GetWalletStatusAsync(student.Id);
                     if (status is not null)
                     {
+                        student.Balance = status.Balance;
                         TxtInfoBalance.Text = $"₺{status.Balance:0.00}";
                         _selectedDailyLimit = status.DailyLimit;
                         _selectedRemainingToday = status.RemainingToday;
@@ -469,6 +478,7 @@ namespace MitaRix.CanteenPos
         /// </summary>
         private async Task SelectStaffAsync(StaffDirectoryItemDto staff)
         {
+            if (_submitting) return;
             _selected = null;
             _selectedStaff = staff;
             _selectedDailyLimit = null;
@@ -530,6 +540,7 @@ namespace MitaRix.CanteenPos
         /// </summary>
         private void OnClearSelectedClicked(object sender, RoutedEventArgs e)
         {
+            if (_submitting) return;
             _selected = null;
             _selectedStaff = null;
             _selectedDailyLimit = null;
@@ -547,7 +558,7 @@ namespace MitaRix.CanteenPos
         {
             // The mode comes from the button's Tag, "Deposit" or "Deduct" in the XAML. Refreshing
             // the display afterwards recomputes the after-operation preview with the new sign.
-            if (sender is not Button button || button.Tag is not string mode) return;
+            if (_submitting || sender is not Button button || button.Tag is not string mode) return;
             _mode = mode;
             UpdateModeButtons();
             UpdateSubmitState();
@@ -796,6 +807,7 @@ namespace MitaRix.CanteenPos
                 return;
             }
 
+            _submitting = true;
             try
             {
                 bool ok;
@@ -855,8 +867,9 @@ namespace MitaRix.CanteenPos
                     $"{personName} için {amount:0.00} ₺ {verb}. Güncel bakiye: {newBalance:0.00} ₺",
                     "Bakiye İşlemi Tamamlandı");
 
-                // DialogResult true tells the caller that the balance changed.
-                DialogResult = true;
+                // DialogResult true tells the caller that the balance changed. A window closed while
+                // the request ran takes none, which would throw and queue the done change offline.
+                if (IsVisible) DialogResult = true;
                 Close();
             }
             catch (Exception ex)
@@ -865,6 +878,10 @@ namespace MitaRix.CanteenPos
                 // offline route; staff operations are refused there and student operations are
                 // queued.
                 ApplyOfflineFallback(ex, amount, note);
+            }
+            finally
+            {
+                _submitting = false;
             }
         }
 
@@ -909,8 +926,9 @@ namespace MitaRix.CanteenPos
                 "Bağlantı Kesintisi — İşlem Kaydedildi");
 
             BalanceChanged?.Invoke(_selected.Id, localBalance);
-            // A queued operation also ends with DialogResult true, the same as a server success.
-            DialogResult = true;
+            // A queued operation also ends with DialogResult true, the same as a server success,
+            // unless the window was closed while the request ran.
+            if (IsVisible) DialogResult = true;
             Close();
         }
 
