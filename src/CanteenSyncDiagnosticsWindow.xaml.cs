@@ -44,9 +44,10 @@ public partial class CanteenSyncDiagnosticsWindow : Window
 
     private void RenderSteps()
     {
-        // Rows are rebuilt from scratch on every change rather than updated in place.
+        // Rows are rebuilt from scratch on every change rather than updated in place. A sync cycle
+        // may replace entries meanwhile on another thread, so a copy is walked, not the list.
         StepsPanel.Children.Clear();
-        foreach (var step in _sync.LastSyncSteps)
+        foreach (var step in _sync.LastSyncSteps.ToArray())
         {
             StepsPanel.Children.Add(BuildStepRow(step));
         }

@@ -178,7 +178,13 @@ public sealed class CanteenSyncService : IDisposable
             return;
         }
 
-        _syncing = true;
+        // The timer and the heartbeat trigger can both pass the check above at once on pool
+        // threads; the atomic exchange lets only one of them run the cycle.
+        if (Interlocked.Exchange(ref _syncing, true))
+        {
+            return;
+        }
+
         try
         {
             // Drain results are ignored, so a failing queue never blocks the catalog refresh.
