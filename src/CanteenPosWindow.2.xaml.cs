@@ -78,7 +78,7 @@ namespace MitaRix.CanteenPos
             // handles its own errors and serialises itself through _resolvingCard.
             _cardScan.CardScanned += uid => Dispatcher.Invoke(() => _ = ResolveCardAsync(uid));
 
-            _signalR = new CanteenSignalRClient(apiBaseUrl, session.AccessToken, session.SchoolId);
+            _signalR = new CanteenSignalRClient(apiBaseUrl, _api.GetSessionAccessTokenAsync, session.SchoolId);
             _signalR.CardScanReceived += uid => Dispatcher.Invoke(() => _ = ResolveCardAsync(uid));
 
             Loaded += async (_, _) =>

@@ -21,16 +21,14 @@ public sealed class CanteenSignalRClient : IAsyncDisposable
 
     public event Action<string>? CardScanReceived;
 
-    public CanteenSignalRClient(string apiBaseUrl, string accessToken, Guid? schoolId)
+    public CanteenSignalRClient(string apiBaseUrl, Func<Task<string?>> accessTokenProvider, Guid? schoolId)
     {
         _schoolId = schoolId;
         var hubUrl = apiBaseUrl.TrimEnd('/') + "/hubs/tracking";
         _connection = new HubConnectionBuilder()
             .WithUrl(hubUrl, options =>
             {
-                // The token is captured once; reconnects keep sending it even after a token
-                // refresh elsewhere.
-                options.AccessTokenProvider = () => Task.FromResult<string?>(accessToken);
+                options.AccessTokenProvider = accessTokenProvider;
             })
             .WithAutomaticReconnect([TimeSpan.Zero, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)])
             .Build();
