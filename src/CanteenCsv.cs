@@ -82,9 +82,9 @@ public static class CanteenCsv
 
     private static string Escape(string value)
     {
-        // A field is quoted only when it holds a semicolon, a quote or a line feed, and inner
+        // A field is quoted only when it holds a semicolon, a quote or a line break, and inner
         // quotes are doubled: a"b;c is written as "a""b;c".
-        if (value.Contains(';') || value.Contains('"') || value.Contains('\n'))
+        if (value.Contains(';') || value.Contains('"') || value.Contains('\n') || value.Contains('\r'))
             return "\"" + value.Replace("\"", "\"\"") + "\"";
         return value;
     }
@@ -139,6 +139,10 @@ public static class CanteenCsv
         for (var i = 0; i < lines.Length; i++)
         {
             var line = lines[i];
+            var firstLine = i;
+            // A quoted field can hold a line break, so while a quote is left open the next line
+            // belongs to the same row.
+            while (line.Count(c => c == '"') % 2 == 1 && i + 1 < lines.Length) line += "\n" + lines[++i];
             if (string.IsNullOrWhiteSpace(line)) continue;
             // Only the first line can be treated as a header, and only when it contains the first
             // column name, so a file without a header loses no data.
@@ -146,7 +150,7 @@ public static class CanteenCsv
 
             var f = SplitCsvLine(line);
             // Error messages count lines from 1, as a text editor does, with blank lines included.
-            var rowNo = i + 1;
+            var rowNo = firstLine + 1;
             if (f.Length < 4)
             {
                 errors.Add($"Satır {rowNo}: sütun sayısı yetersiz (en az Ürün Adı, Kategori, Barkod, Fiyat gerekli).");

@@ -154,7 +154,7 @@ public sealed class CardScanCapture
         }
 
         // İlk/son karakter arası süre bölü (karakter sayısı - 1) ortalama.
-        var averageMsPerChar = (double)(_stopwatch.ElapsedMilliseconds - _scanStartAt) / Math.Max(1, length - 1);
+        var averageMsPerChar = (double)(_lastCharAt - _scanStartAt) / Math.Max(1, length - 1);
         var trimmed = text.Trim();
 
         // Çok yavaş olan (eski buffer) veya ortalama çok yüksek (insan yazıyor) diye fırlatma.

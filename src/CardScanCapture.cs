@@ -122,10 +122,10 @@ public sealed class CardScanCapture
             return;
         }
 
-        // Elapsed time runs from the first character to the flush, so a debounce flush includes
-        // the 450 ms wait. Example: ten characters 20 ms apart, then Enter at 200 ms, gives 200 /
-        // 9 ≈ 22 ms per character, which is accepted.
-        var elapsedMs = _stopwatch.ElapsedMilliseconds - _scanStartAt;
+        // Elapsed time runs from the first character to the last, so neither the 450 ms debounce
+        // wait nor the Enter counts. Example: ten characters 20 ms apart give 180 / 9 = 20 ms per
+        // character, which is accepted.
+        var elapsedMs = _lastCharAt - _scanStartAt;
         var averageMsPerChar = (double)elapsedMs / Math.Max(1, length - 1);
         var value = _buffer.ToString().Trim();
         _buffer.Clear();
