@@ -45,6 +45,11 @@ namespace MitaRix.CanteenPos
 
         private ActiveCustomer? _customer;
         private bool _resolvingCard;
+        /// <summary>
+        /// True while a sale is awaiting the server; a card scan or search pick that arrives then is
+        /// dropped, so it cannot swap the customer and send the same cart a second time.
+        /// </summary>
+        private bool _completingSale;
         private string _paymentMethod = "Wallet";
 
         public CanteenPosWindow(CanteenSession session, string apiBaseUrl)
@@ -746,7 +751,8 @@ namespace MitaRix.CanteenPos
             var hasItems = _cart.Count > 0;
             // Cash and Card need only items in the cart. Wallet also requires a customer.
             var walletReady = _paymentMethod != "Wallet" || _customer != null;
-            BtnCheckout.IsEnabled = hasItems && walletReady;
+            // Stays disabled while a sale is awaiting the server, even when the cart changes meanwhile.
+            BtnCheckout.IsEnabled = !_completingSale && hasItems && walletReady;
         }
 
         // ---------- Kart Okutma Çözümleme ----------
@@ -939,6 +945,7 @@ namespace MitaRix.CanteenPos
         /// </summary>
         private async Task SetCustomerAndMaybeAutoCheckoutAsync(ActiveCustomer customer)
         {
+            if (_completingSale) return;
             SetCustomer(customer);
             // Ödeme tipi zaten Cüzdan iken satış otomatik tamamlanmaya çalışılır —
             // personelin ayrıca "Tamamla" düğmesine basması gerekmez.
@@ -1258,16 +1265,16 @@ namespace MitaRix.CanteenPos
         }
 
         /// <summary>
-        /// Completes a sale for the current cart and customer. On a thrown exception the request is
-        /// queued offline. The cart and customer are cleared and a receipt is still printed, so the
-        /// cashier can move to the next sale. A returned failure (success false) is not queued: the
-        /// cart and customer stay as they are, and only an error is shown.
+        /// Completes a sale for the current cart and customer. On an exception thrown by the call
+        /// the request is queued offline. The cart and customer are cleared and a receipt is still
+        /// printed, so the cashier can move to the next sale. A returned failure (success false) is
+        /// not queued: the cart and customer stay as they are, and only an error is shown.
         /// </summary>
         private async Task CompleteSaleAsync(string paymentType)
         {
-            // This id is created before the first attempt so that the same value ends up in the
-            // queued payload. The sync side can then recognise one offline sale as a single
-            // operation.
+            // This id is created before the first attempt and sent with it, so the same value ends
+            // up in the queued payload. The server can then recognise a sale it committed before a
+            // timeout when the queued copy is replayed, and book it only once.
             var offlineClientId = Guid.NewGuid().ToString();
             var request = new CreateCheckoutRequestDto
             {
@@ -1276,7 +1283,8 @@ namespace MitaRix.CanteenPos
                 StudentId = _customer?.StudentId,
                 StudentName = (_customer?.StudentId).HasValue ? _customer!.DisplayName : null,
                 StaffId = _customer?.StaffId,
-                StaffType = _customer?.StaffType
+                StaffType = _customer?.StaffType,
+                OfflineClientId = offlineClientId
             };
 
             // Receipt data is captured here, before the cart and customer are cleared below. After
@@ -1292,9 +1300,14 @@ namespace MitaRix.CanteenPos
                 _ => paymentType
             };
 
+            _completingSale = true;
+            // Set once the server has answered, so a later exception is not taken for a lost connection.
+            var answered = false;
             try
             {
                 var (success, response, error) = await _api.CompleteSaleAsync(request);
+                answered = true;
+                _completingSale = false;
                 if (success)
                 {
                     KioskLogger.Info("canteen_pos_sale_completed", "Kantin POS satışı tamamlandı.",
@@ -1323,10 +1336,20 @@ namespace MitaRix.CanteenPos
             }
             catch (Exception ex)
             {
+                _completingSale = false;
+                // An exception after the server answered (printing, notices) is no lost connection:
+                // the server's answer stands and nothing is queued, so an accepted sale is not
+                // booked twice.
+                if (answered)
+                {
+                    KioskLogger.Warning("canteen_pos_sale_after_answer_failed", "Satış sunucuya iletildi ancak sonraki adımda hata oluştu.", new { offlineClientId, paymentType }, exception: ex);
+                    return;
+                }
+
                 KioskLogger.Warning("canteen_pos_sale_offline_queue", "Satış çevrimdışı kuyruğa alındı.", new { offlineClientId, paymentType }, exception: ex);
 
-                // These fields are set only on the queued copy, so a successful online request
-                // never carries offline markers.
+                // The offline markers are set only on the queued copy, so a successful online
+                // request never carries them; the client id was already sent with it.
                 request.IsOfflineSync = true;
                 request.OfflineOccurredAt = DateTime.UtcNow;
                 request.OfflineClientId = offlineClientId;

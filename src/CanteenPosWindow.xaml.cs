@@ -150,6 +150,11 @@ public partial class CanteenPosWindow : Window
     /// is dropped, not queued.
     /// </summary>
     private bool _resolvingCard;
+    /// <summary>
+    /// True while a sale is awaiting the server; a card scan or search pick that arrives then is
+    /// dropped, so it cannot swap the customer and send the same cart a second time.
+    /// </summary>
+    private bool _completingSale;
     // Ardı ardına gelen oturum-süresi-doldu olaylarında yeniden giriş isteği
     // yalnızca ilk olayda gösterilir; sonrakiler hiçbir şey yapmaz.
     private int _sessionExpiredHandled;
@@ -263,9 +268,13 @@ public partial class CanteenPosWindow : Window
                 if (me != null)
                 {
                     // The fetched permissions replace the cached ones and are persisted, so a
-                    // later offline start uses this latest list.
-                    _session = _session.WithPermissions(me.Permissions, me.IsSuperAdmin);
-                    _session.Persist();
+                    // later offline start uses this latest list; under the token refresh's lock and
+                    // flag, so newer tokens are kept and an expired session is not written back.
+                    lock (_sessionPersistenceLock)
+                    {
+                        _session = _session.WithPermissions(me.Permissions, me.IsSuperAdmin);
+                        if (Volatile.Read(ref _sessionExpiredHandled) == 0) _session.Persist();
+                    }
                 }
             }
             catch (Exception ex)
@@ -1006,10 +1015,11 @@ public partial class CanteenPosWindow : Window
         var hasCustomer = _customer != null || _isGeneralCustomerSelected;
         // With items in the cart: Wallet needs an identified customer; Cash or Card accept either
         // an identified customer or the general customer. A general customer with Cash is enabled;
-        // the same with Wallet is disabled.
-        BtnCheckout.IsEnabled = _paymentMethod == "Wallet"
+        // the same with Wallet is disabled. It stays disabled while a sale is awaiting the server,
+        // even when the cart changes meanwhile.
+        BtnCheckout.IsEnabled = !_completingSale && (_paymentMethod == "Wallet"
             ? hasItems && _customer != null && !_isGeneralCustomerSelected
-            : hasItems && hasCustomer;
+            : hasItems && hasCustomer);
     }
 
     /// <summary>
@@ -1233,6 +1243,7 @@ public partial class CanteenPosWindow : Window
     // ödeme otomatik başlatılır.
     private async Task SetCustomerAndMaybeAutoCheckoutAsync(ActiveCustomer customer)
     {
+        if (_completingSale) return;
         // Every customer selection goes through SetCustomer first, so the panel is already updated
         // before any automatic wallet attempt.
         SetCustomer(customer);
@@ -1700,8 +1711,9 @@ public partial class CanteenPosWindow : Window
     }
 
     /// <summary>
-    /// Sends the cart as a sale; on success it prints the server receipt, on an exception it queues
-    /// the sale locally, adjusts cached student balances and prints an offline receipt.
+    /// Sends the cart as a sale; on success it prints the server receipt, on an exception from the
+    /// call it queues the sale locally, adjusts cached student balances and prints an offline
+    /// receipt.
     /// </summary>
     private async Task CompleteSaleAsync(string paymentType)
     {
@@ -1715,8 +1727,9 @@ public partial class CanteenPosWindow : Window
             return;
         }
 
-        // Her satış için yeni bir istemci kimliği üretilir; satış çevrimdışı
-        // kuyruğa alınırsa bu kimlikle gönderilir.
+        // Her satış için yeni bir istemci kimliği üretilir; çevrimiçi istek de
+        // kuyruğa alınan kopya da bu kimlikle gönderilir, böylece sunucunun zaman
+        // aşımından önce kaydettiği satış kuyruktan ikinci kez işlenmez.
         var offlineClientId = Guid.NewGuid().ToString();
 
         // The request carries only product Ids and quantities, no prices; StudentName is filled
@@ -1728,7 +1741,8 @@ public partial class CanteenPosWindow : Window
             StudentId = _customer?.StudentId,
             StudentName = _customer?.StudentId is not null || _customer?.StaffId is not null ? _customer?.DisplayName : null,
             StaffId = _customer?.StaffId,
-            StaffType = _customer?.StaffType
+            StaffType = _customer?.StaffType,
+            OfflineClientId = offlineClientId
         };
 
         // Fiş bilgileri sepet temizlenmeden önce alınır.
@@ -1745,11 +1759,16 @@ public partial class CanteenPosWindow : Window
             _ => paymentType
         };
 
+        _completingSale = true;
+        // Set once the server has answered, so a later exception is not taken for a lost connection.
+        var answered = false;
         try
         {
             // The API result separates a rejected sale (ok false with an error) from a transport
             // failure, which throws.
             var (ok, response, error) = await _api.CompleteSaleAsync(request);
+            answered = true;
+            _completingSale = false;
             // Only a successful sale clears cart and customer; a rejected sale keeps both so the
             // cashier can fix and retry.
             if (ok)
@@ -1786,6 +1805,16 @@ public partial class CanteenPosWindow : Window
         }
         catch (Exception ex)
         {
+            _completingSale = false;
+            // An exception after the server answered (printing, notices) is no lost connection: the
+            // server's answer stands and nothing is queued, so an accepted sale is not booked twice.
+            if (answered)
+            {
+                KioskLogger.Warning("canteen_pos_sale_after_answer_failed", "Satış sunucuya iletildi ancak sonraki adımda hata oluştu.",
+                    new { ClientId = offlineClientId, paymentType }, ex);
+                return;
+            }
+
             // A wallet sale without a valid customer is not queued; queuing it would add a wallet
             // sale with no customer to charge.
             if (request.IsWalletPayment && !request.HasValidWalletCustomer)
@@ -1802,12 +1831,12 @@ public partial class CanteenPosWindow : Window
                 return;
             }
 
-            // Any other exception is treated as a lost connection, and the sale is stored for the
-            // sync service.
+            // Any other exception before the server's answer is treated as a lost connection, and
+            // the sale is stored for the sync service.
             KioskLogger.Warning("canteen_pos_sale_offline_queue", "Satış çevrimdışı kuyruğa alındı.",
                 new { ClientId = offlineClientId, paymentType }, ex);
-            // These flags and the client Id let the server tell queued sales apart and match them
-            // when the queue is sent.
+            // These flags and the client Id (the one the online request carried) let the server
+            // tell queued sales apart and match them when the queue is sent.
             request.IsOfflineSync = true;
             request.OfflineOccurredAt = DateTime.UtcNow;
             request.OfflineClientId = offlineClientId;

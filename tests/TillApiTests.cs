@@ -65,6 +65,23 @@ public class TillApiTests : StubServerTest
     }
 
     [Fact]
+    public async Task SaleSentOnlineWithClientId_ThenReplayedFromTheQueue_IsBookedOnce()
+    {
+        var (api, _) = await LoginAsync();
+        var sale = Sale("Wallet", ElifId, (WaterId, 2));
+        sale.OfflineClientId = Guid.NewGuid().ToString();
+
+        var (ok, first, _) = await api.CompleteSaleAsync(sale);
+        sale.IsOfflineSync = true;
+        var (replayOk, replayed, _) = await api.CompleteSaleAsync(sale);
+
+        Assert.True(ok && replayOk);
+        Assert.Equal(first!.SaleId, replayed!.SaleId);
+        Assert.Single(State.Sales);
+        Assert.Equal(80m, State.Students.Single(s => s.Id == ElifId).Balance);
+    }
+
+    [Fact]
     public async Task Wallet_DepositAndDeduct_WithRefusalsAndStaffChange()
     {
         var (api, _) = await LoginAsync();

@@ -140,10 +140,13 @@ internal static class CanteenRoutes
         }).Need("canteen:sales:read");
     }
 
-    /// <summary>Prices come from the server's catalogue; a repeated offline client id returns its first answer.</summary>
+    /// <summary>
+    /// Prices come from the server's catalogue; a repeated client id, sent online or from the offline
+    /// queue, returns its first answer.
+    /// </summary>
     private static IResult Checkout(StubState s, CheckoutRequest req, string cashier)
     {
-        var key = req.IsOfflineSync && !string.IsNullOrWhiteSpace(req.OfflineClientId) ? "sale:" + req.OfflineClientId : null;
+        var key = !string.IsNullOrWhiteSpace(req.OfflineClientId) ? "sale:" + req.OfflineClientId : null;
         if (key is not null && s.OfflineResults.TryGetValue(key, out var first)) return Results.Ok(first);
 
         var paymentType = PaymentTypes.FirstOrDefault(t => SameText(t, req.PaymentType));
