@@ -1359,14 +1359,13 @@ namespace MitaRix.CanteenPos
                 // Only student wallets are debited in the local cache. Staff wallet and cash/card
                 // sales leave cached balances untouched. For example, a cached balance of 50.00
                 // with a 12.50 cart becomes 37.50, so a second offline scan checks against the
-                // reduced amount.
-                if (paymentType == "Wallet" && _customer?.StudentId is { } studentId)
+                // reduced amount. The student is the one the sale was sent for, even if the
+                // customer was changed while the request ran.
+                if (paymentType == "Wallet" && request.StudentId is { } studentId)
                 {
                     _db.AdjustStudentBalance(studentId, -receiptTotal);
                 }
 
-                // The customer must still be set when the balance adjustment above runs. Clearing
-                // first would make _customer null and skip the debit.
                 _cart.Clear();
                 OnClearCustomerClicked(this, new RoutedEventArgs());
                 UpdateOnlineBadge(CanteenConnectionState.Offline);
