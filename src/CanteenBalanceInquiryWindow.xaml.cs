@@ -33,7 +33,7 @@ public partial class CanteenBalanceInquiryWindow : Window
     /// Counts the people shown; a wallet status reply that finds it changed belongs to an earlier
     /// person and is dropped.
     /// </summary>
-    private int _lookup;
+    private int _lookupGeneration;
 
     public CanteenBalanceInquiryWindow(CanteenApiClient api, CanteenPosDb db)
     {
@@ -227,7 +227,7 @@ public partial class CanteenBalanceInquiryWindow : Window
     /// </summary>
     private async Task ShowAsync(string name, string detail, decimal balance, string source, Func<Task<decimal?>>? fetchServerBalance)
     {
-        var lookup = ++_lookup;
+        var generation = ++_lookupGeneration;
         // Clearing the text also empties the result list through OnSearchChanged.
         TxtSearch.Text = "";
         TxtStatus.Text = "";
@@ -244,7 +244,7 @@ public partial class CanteenBalanceInquiryWindow : Window
         try
         {
             var fresh = await fetchServerBalance();
-            if (lookup != _lookup) return;
+            if (generation != _lookupGeneration) return;
             if (fresh is { } value)
             {
                 TxtBalance.Text = $"{value:0.00} ₺";
@@ -254,7 +254,7 @@ public partial class CanteenBalanceInquiryWindow : Window
         catch (Exception ex)
         {
             KioskLogger.Warning("canteen_pos_balance_inquiry_wallet_status_failed", "Bakiye sunucudan alınamadı, yerel bakiye gösteriliyor.", exception: ex);
-            if (lookup != _lookup) return;
+            if (generation != _lookupGeneration) return;
         }
 
         TxtSource.Text = source;
@@ -262,7 +262,7 @@ public partial class CanteenBalanceInquiryWindow : Window
 
     private void ShowError(string message)
     {
-        _lookup++;
+        _lookupGeneration++;
         ResultPanel.Visibility = Visibility.Collapsed;
         TxtStatus.Text = message;
     }

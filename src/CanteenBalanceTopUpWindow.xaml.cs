@@ -46,12 +46,12 @@ namespace MitaRix.CanteenPos
         /// </summary>
         private string _mode = "Deposit"; // "Deposit" | "Deduct"
         /// <summary>
-        /// At most one of _selected and _selectedStaff is non-null: every select and clear method
+        /// At most one of _selectedStudent and _selectedStaff is non-null: every select and clear method
         /// resets both, and the code below takes the staff path first when _selectedStaff is set.
         /// </summary>
-        private StudentListItemDto? _selected;
+        private StudentListItemDto? _selectedStudent;
         private StaffDirectoryItemDto? _selectedStaff;
-        // Sprint 36-T2: secilen ogrencinin gunluk limiti (null = sinirsiz).
+        // Secilen ogrencinin gunluk limiti (null = sinirsiz).
         private decimal? _selectedDailyLimit;
         private decimal? _selectedRemainingToday;
         /// <summary>
@@ -171,7 +171,7 @@ namespace MitaRix.CanteenPos
                 var studentDto = await _api.GetStudentByCardAsync(cardUid);
                 if (studentDto is null)
                 {
-                    // Sprint 31-C: ogrenci bulunamadiysa personel kartina da bak.
+                    // Ogrenci bulunamadiysa personel kartina da bak.
                     var staffDto = await _api.GetStaffByCardAsync(cardUid);
                     if (staffDto is not null)
                     {
@@ -216,7 +216,7 @@ namespace MitaRix.CanteenPos
             }
         }
 
-        /// <summary>Sprint 31-F2: API'ye ulasilamadiginda karttan ogrenci/personel
+        /// <summary>API'ye ulasilamadiginda karttan ogrenci/personel
         /// yerel onbellekte aranir.</summary>
         private void ResolveCardFromLocalCache(string cardUid)
         {
@@ -265,9 +265,9 @@ namespace MitaRix.CanteenPos
                 return;
 
             foreach (var student in _db.SearchStudents(query, 8))
-                SearchResults.Children.Add(BuildRow(student));
+                SearchResults.Children.Add(BuildStudentRow(student));
 
-            // Sprint 31-C: ogrenci listesinden sonra eslesen personel de ayni listede gosterilir.
+            // Ogrenci listesinden sonra eslesen personel de ayni listede gosterilir.
             foreach (var staff in _db.SearchStaff(query, 8))
                 SearchResults.Children.Add(BuildStaffRow(staff));
         }
@@ -335,7 +335,7 @@ namespace MitaRix.CanteenPos
         /// Same layout as BuildStaffRow, for a student; when no classroom is set, the second line
         /// drops the classroom and the separator and shows only the student number.
         /// </summary>
-        private Border BuildRow(StudentListItemDto student)
+        private Border BuildStudentRow(StudentListItemDto student)
         {
             var row = new Border
             {
@@ -399,15 +399,14 @@ namespace MitaRix.CanteenPos
         private async Task SelectStudentAsync(StudentListItemDto student)
         {
             if (_submitting) return;
-            _selected = student;
+            _selectedStudent = student;
             _selectedStaff = null;
             _selectedDailyLimit = null;
             _selectedRemainingToday = null;
             SearchResults.Children.Clear();
             TxtSearch.Text = "";
 
-            var initials = BuildInitials(student.FirstName, student.LastName);
-            TxtSelectedInitials.Text = initials;
+            TxtSelectedInitials.Text = BuildInitials(student.FirstName, student.LastName);
             TxtSelectedName.Text = student.FullName;
             TxtSelectedSub.Text = string.IsNullOrWhiteSpace(student.Classroom)
                 ? $"No: {student.StudentNumber}"
@@ -421,7 +420,7 @@ namespace MitaRix.CanteenPos
             TxtInfoLimit.Text = "Sorgulanıyor…";
             RestrictedBanner.Visibility = Visibility.Collapsed;
 
-            // Sprint 36-T2: limit ve kisitli urun bilgisi secili ogrenci icin yenilenir.
+            // Limit ve kisitli urun bilgisi secili ogrenci icin yenilenir.
             if (!CanteenConnectivity.IsConfidentlyOffline)
             {
                 try
@@ -438,7 +437,7 @@ namespace MitaRix.CanteenPos
                         // server sends none: a limit of 100 with 35 remaining shows ₺35.00, and a
                         // limit of 100 with remaining null shows ₺100.00.
                         TxtInfoLimit.Text = status.DailyLimit is { } limit && limit != 0m
-                            ? $"₺{status.RemainingToday ?? status.DailyLimit!.Value:0.00}"
+                            ? $"₺{status.RemainingToday ?? limit:0.00}"
                             : "Sınırsız";
 
                         // The banner shows only for a non-empty list; it was hidden above, so a
@@ -479,7 +478,7 @@ namespace MitaRix.CanteenPos
         private async Task SelectStaffAsync(StaffDirectoryItemDto staff)
         {
             if (_submitting) return;
-            _selected = null;
+            _selectedStudent = null;
             _selectedStaff = staff;
             _selectedDailyLimit = null;
             _selectedRemainingToday = null;
@@ -500,15 +499,18 @@ namespace MitaRix.CanteenPos
             TxtInfoLimit.Text = "Sınırsız";
             RestrictedBanner.Visibility = Visibility.Collapsed;
 
-            // Sprint 31-H: personel gunluk limite tabi degil — limit "Sinirsiz" kalir,
+            // Personel gunluk limite tabi degil — limit "Sinirsiz" kalir,
             // kisitli urun kontrolu yok.
             if (!CanteenConnectivity.IsConfidentlyOffline)
             {
                 try
                 {
                     var status = await _api.GetStaffWalletStatusAsync(staff.Id, staff.SourceType);
-                    if (status is not null) staff.Balance = status.Balance;
-                    if (status is not null) TxtInfoBalance.Text = $"₺{status.Balance:0.00}";
+                    if (status is not null)
+                    {
+                        staff.Balance = status.Balance;
+                        TxtInfoBalance.Text = $"₺{status.Balance:0.00}";
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -541,7 +543,7 @@ namespace MitaRix.CanteenPos
         private void OnClearSelectedClicked(object sender, RoutedEventArgs e)
         {
             if (_submitting) return;
-            _selected = null;
+            _selectedStudent = null;
             _selectedStaff = null;
             _selectedDailyLimit = null;
             _selectedRemainingToday = null;
@@ -739,7 +741,7 @@ namespace MitaRix.CanteenPos
             TxtAmountDisplay.Text = $"{amount:0.00} ₺";
 
             // Only one of the two selections is set; with neither, the preview starts from zero.
-            var currentBalance = _selectedStaff?.Balance ?? _selected?.Balance ?? 0m;
+            var currentBalance = _selectedStaff?.Balance ?? _selectedStudent?.Balance ?? 0m;
             // No lower bound is applied here: deducting 50 from a balance of 30 previews ₺-20.00.
             var delta = _mode == "Deposit" ? amount : -amount;
             var newBalance = currentBalance + delta;
@@ -762,7 +764,7 @@ namespace MitaRix.CanteenPos
             }
 
             // Submit needs a selected student or staff member and a positive amount.
-            BtnSubmit.IsEnabled = (_selected is not null || _selectedStaff is not null) && CurrentAmount() > 0m;
+            BtnSubmit.IsEnabled = (_selectedStudent is not null || _selectedStaff is not null) && CurrentAmount() > 0m;
         }
 
         // ─── Onay ───────────────────────────────────────────────────────────
@@ -770,7 +772,7 @@ namespace MitaRix.CanteenPos
         {
             // These checks repeat those in UpdateSubmitState and add the mandatory note for
             // deductions; a deposit sends a blank note as null.
-            if (_selected is null && _selectedStaff is null) return;
+            if (_selectedStudent is null && _selectedStaff is null) return;
             var amount = CurrentAmount();
             if (amount <= 0m)
             {
@@ -794,7 +796,7 @@ namespace MitaRix.CanteenPos
             // queue with a constructed exception for the log, and staff operations are refused.
             if (CanteenConnectivity.IsConfidentlyOffline)
             {
-                // Sprint 31-C → 31-F: personel bakiye islemi cevrimdisi kuyruga alinamaz
+                // Personel bakiye islemi cevrimdisi kuyruga alinamaz
                 // — acikca reddedilir.
                 if (_selectedStaff is not null)
                 {
@@ -828,14 +830,14 @@ namespace MitaRix.CanteenPos
                 else if (_mode == "Deposit")
                 {
                     (ok, newBalance, message) = await _api.DepositToWalletAsync(
-                        _selected!.Id,
+                        _selectedStudent!.Id,
                         amount,
                         string.IsNullOrWhiteSpace(note) ? null : note);
                 }
                 else
                 {
                     (ok, newBalance, message) = await _api.DeductFromWalletAsync(
-                        _selected!.Id,
+                        _selectedStudent!.Id,
                         amount,
                         note);
                 }
@@ -851,8 +853,8 @@ namespace MitaRix.CanteenPos
                 }
 
                 // Staff fields are checked first, matching the selection order used above.
-                var personId = _selectedStaff?.Id ?? _selected!.Id;
-                var personName = _selectedStaff?.DisplayName ?? _selected!.FullName;
+                var personId = _selectedStaff?.Id ?? _selectedStudent!.Id;
+                var personName = _selectedStaff?.DisplayName ?? _selectedStudent!.FullName;
 
                 KioskLogger.Info("canteen_pos_wallet_balance_change",
                     "Kantin POS bakiye işlemi tamamlandı.",
@@ -885,7 +887,7 @@ namespace MitaRix.CanteenPos
             }
         }
 
-        /// <summary>Sprint 31-C: API'ye ulasilamadiginda — islem iptal edilmez; yerel bakiye
+        /// <summary>API'ye ulasilamadiginda — islem iptal edilmez; yerel bakiye
         /// guncellenir ve cevrimdisi kuyrugunda saklanir, baglanti saglandiginda sisteme
         /// aktarilir. Kullaniciya acik bir sekilde cevrimdisi uyari penceresi gosterilir.</summary>
         private void ApplyOfflineFallback(Exception ex, decimal baseAmount, string note)
@@ -900,7 +902,7 @@ namespace MitaRix.CanteenPos
                 return;
             }
 
-            KioskLogger.Warning("canteen_pos_wallet_balance_change_offline_queue", "Bakiye işlemi çevrimdışı kuyruğa alınıyor.", new { studentId = _selected!.Id, mode = _mode }, ex);
+            KioskLogger.Warning("canteen_pos_wallet_balance_change_offline_queue", "Bakiye işlemi çevrimdışı kuyruğa alınıyor.", new { studentId = _selectedStudent!.Id, mode = _mode }, ex);
 
             // A new GUID is created for each queued operation and stored with it as its request
             // id.
@@ -910,22 +912,22 @@ namespace MitaRix.CanteenPos
             var delta = _mode == "Deposit" ? baseAmount : -baseAmount;
 
             // Yerel bakiye guncellenir; ekran bu arada tutarsizlasmasin.
-            _db.AdjustStudentBalance(_selected.Id, delta);
+            _db.AdjustStudentBalance(_selectedStudent.Id, delta);
             // The local balance is changed before the operation is queued, and a blank note is
             // stored as null, as for the online deposit.
             _db.QueueOfflineWalletOperation(
-                requestId, _selected.Id, _selected.FullName,
+                requestId, _selectedStudent.Id, _selectedStudent.FullName,
                 baseAmount, _mode, string.IsNullOrWhiteSpace(note) ? null : note);
-            // The reported balance is computed from the balance held in _selected; for example, 40
+            // The reported balance is computed from the balance held in _selectedStudent; for example, 40
             // with a deduction of 15 gives 25. BalanceChanged reports this same value.
-            var localBalance = _selected.Balance + delta;
+            var localBalance = _selectedStudent.Balance + delta;
 
             CanteenNotify.Warning(Owner ?? this,
-                $"{_selected.FullName} için {baseAmount:0.00} ₺ tutarındaki işlem yerel olarak kaydedildi ve " +
+                $"{_selectedStudent.FullName} için {baseAmount:0.00} ₺ tutarındaki işlem yerel olarak kaydedildi ve " +
                 $"bağlantı sağlandığında otomatik olarak sisteme aktarılacaktır. Güncel yerel bakiye: {localBalance:0.00} ₺",
                 "Bağlantı Kesintisi — İşlem Kaydedildi");
 
-            BalanceChanged?.Invoke(_selected.Id, localBalance);
+            BalanceChanged?.Invoke(_selectedStudent.Id, localBalance);
             // A queued operation also ends with DialogResult true, the same as a server success,
             // unless the window was closed while the request ran.
             if (IsVisible) DialogResult = true;

@@ -31,7 +31,7 @@ public partial class CanteenChangeSchoolCodeWindow : Window
     /// <summary>
     /// Enter in either box runs the same save checks as the Kaydet button.
     /// </summary>
-    private void OnKeyDown(object sender, KeyEventArgs e)
+    private void OnFieldKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)
             OnSaveClicked(sender, e);

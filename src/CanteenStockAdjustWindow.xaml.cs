@@ -5,6 +5,7 @@
  */
 using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -36,7 +37,7 @@ public partial class CanteenStockAdjustWindow : Window
 
     private void OnModeClicked(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Button btn && btn.Tag is string mode)
+        if (sender is Button btn && btn.Tag is string mode)
         {
             _mode = mode;
             UpdateModeButtons();
@@ -50,7 +51,7 @@ public partial class CanteenStockAdjustWindow : Window
         SetModeButtonStyle(BtnModeRemove, !isAdd);
     }
 
-    private static void SetModeButtonStyle(System.Windows.Controls.Button b, bool active)
+    private static void SetModeButtonStyle(Button b, bool active)
     {
         b.Background = active
             ? new SolidColorBrush(Color.FromRgb(5, 150, 105))
@@ -60,12 +61,12 @@ public partial class CanteenStockAdjustWindow : Window
             : new SolidColorBrush(Color.FromRgb(71, 85, 105));
         b.BorderThickness = new Thickness(active ? 0 : 1.5);
         b.BorderBrush = new SolidColorBrush(Color.FromRgb(226, 232, 240));
-        b.Cursor = System.Windows.Input.Cursors.Hand;
+        b.Cursor = Cursors.Hand;
 
         // An implicit Border style scoped to this button rounds the border its template draws.
-        b.Resources[typeof(System.Windows.Controls.Border)] = new Style(typeof(System.Windows.Controls.Border))
+        b.Resources[typeof(Border)] = new Style(typeof(Border))
         {
-            Setters = { new Setter(System.Windows.Controls.Border.CornerRadiusProperty, new CornerRadius(10)) }
+            Setters = { new Setter(Border.CornerRadiusProperty, new CornerRadius(10)) }
         };
     }
 
