@@ -9,13 +9,12 @@
  * printed either way. Session tokens and permissions are re-persisted as they change, and an
  * expired session hands control to a fresh login and a new window.
  */
-using System.Collections.Concurrent;
-using MitaRix.CanteenPos;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 
 namespace MitaRix.CanteenPos;
@@ -431,9 +430,9 @@ public partial class CanteenPosWindow : Window
         // Only the selected chip gets the shadow, which makes it stand out in the row.
         if (active)
         {
-            button.Effect = new System.Windows.Media.Effects.DropShadowEffect
+            button.Effect = new DropShadowEffect
             {
-                Color = Color.FromRgb(79, 70, 229),
+                Color = AccentIndigo.Color,
                 Opacity = 0.35,
                 BlurRadius = 14,
                 ShadowDepth = 3
@@ -456,7 +455,7 @@ public partial class CanteenPosWindow : Window
             {
                 Text = icon,
                 FontSize = 15,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             }
         });
@@ -546,7 +545,7 @@ public partial class CanteenPosWindow : Window
 
         TxtPageInfo.Text = $"Sayfa {_page + 1} / {pages}  ·  {_filteredProducts.Count} ürün";
 
-        // Page 2 of 50 products skips 48 and takes the remaining 2.
+        // The page at index 2 (shown as "Sayfa 3") of 50 products skips 48 and takes the remaining 2.
         var current = _filteredProducts.Skip(_page * PageSize).Take(PageSize).ToList();
         ProductGrid.Children.Clear();
         TxtEmptyState.Visibility = current.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -584,15 +583,15 @@ public partial class CanteenPosWindow : Window
             ClipToBounds = true
         };
 
-        var grid = new System.Windows.Controls.Grid();
-        grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(138) });
-        grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        var grid = new Grid();
+        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(138) });
+        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
         var imageHolder = new Border { Background = SurfaceMuted };
         // Only absolute URLs are loaded; a blank or relative ImageUrl shows the plate placeholder.
         if (!string.IsNullOrWhiteSpace(product.ImageUrl) && Uri.TryCreate(product.ImageUrl, UriKind.Absolute, out var imageUri))
         {
-            var image = new System.Windows.Controls.Image { Stretch = System.Windows.Media.Stretch.UniformToFill };
+            var image = new Image { Stretch = Stretch.UniformToFill };
             // Any exception from creating or loading the bitmap falls back to the placeholder
             // instead of breaking the whole tile.
             try { image.Source = GetOrLoadProductImage(product.ImageUrl, imageUri); imageHolder.Child = image; }
@@ -602,7 +601,7 @@ public partial class CanteenPosWindow : Window
         {
             imageHolder.Child = BuildImagePlaceholder();
         }
-        System.Windows.Controls.Grid.SetRow(imageHolder, 0);
+        Grid.SetRow(imageHolder, 0);
         grid.Children.Add(imageHolder);
 
         var details = new StackPanel { Margin = new Thickness(12, 8, 12, 10), VerticalAlignment = VerticalAlignment.Center };
@@ -617,9 +616,9 @@ public partial class CanteenPosWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         });
 
-        var priceRow = new System.Windows.Controls.Grid();
-        priceRow.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        priceRow.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+        var priceRow = new Grid();
+        priceRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        priceRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var price = new TextBlock
         {
@@ -629,7 +628,7 @@ public partial class CanteenPosWindow : Window
             FontWeight = FontWeights.Bold,
             Margin = new Thickness(0, 6, 0, 0)
         };
-        System.Windows.Controls.Grid.SetColumn(price, 0);
+        Grid.SetColumn(price, 0);
 
         // The right-hand label shows either the out-of-stock text in red or the quantity, for
         // example "x12".
@@ -641,13 +640,13 @@ public partial class CanteenPosWindow : Window
             Margin = new Thickness(0, 8, 0, 0),
             VerticalAlignment = VerticalAlignment.Bottom
         };
-        System.Windows.Controls.Grid.SetColumn(stock, 1);
+        Grid.SetColumn(stock, 1);
 
         priceRow.Children.Add(price);
         priceRow.Children.Add(stock);
         details.Children.Add(priceRow);
 
-        System.Windows.Controls.Grid.SetRow(details, 1);
+        Grid.SetRow(details, 1);
         grid.Children.Add(details);
         border.Child = grid;
 
@@ -667,7 +666,7 @@ public partial class CanteenPosWindow : Window
             Text = "🍽️",
             FontSize = 46,
             Opacity = 0.35,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
     }
@@ -768,9 +767,9 @@ public partial class CanteenPosWindow : Window
         };
 
         var stack = new StackPanel();
-        var topRow = new System.Windows.Controls.Grid();
-        topRow.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        topRow.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+        var topRow = new Grid();
+        topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var name = new TextBlock
         {
@@ -794,18 +793,18 @@ public partial class CanteenPosWindow : Window
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(6, 2, 6, 2),
                 Margin = new Thickness(0, 4, 0, 0),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Left,
                 Child = new TextBlock
                 {
                     Text = "🚫 Bu öğrenciye kısıtlı",
                     FontSize = 10,
                     FontWeight = FontWeights.Bold,
-                    Foreground = new SolidColorBrush(Color.FromRgb(220, 38, 38))
+                    Foreground = AccentRed
                 }
             });
         }
 
-        System.Windows.Controls.Grid.SetColumn(nameStack, 0);
+        Grid.SetColumn(nameStack, 0);
         topRow.Children.Add(nameStack);
 
         var removeButton = new Button
@@ -816,7 +815,7 @@ public partial class CanteenPosWindow : Window
             FontSize = 13,
             Cursor = Cursors.Hand,
             BorderThickness = new Thickness(0),
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184)),
             VerticalAlignment = VerticalAlignment.Top
         };
@@ -831,13 +830,13 @@ public partial class CanteenPosWindow : Window
             _cart.Remove(line);
             RenderCart();
         };
-        System.Windows.Controls.Grid.SetColumn(removeButton, 1);
+        Grid.SetColumn(removeButton, 1);
         topRow.Children.Add(removeButton);
         stack.Children.Add(topRow);
 
-        var bottomRow = new System.Windows.Controls.Grid { Margin = new Thickness(0, 8, 0, 0) };
-        bottomRow.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        bottomRow.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+        var bottomRow = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+        bottomRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        bottomRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var lineTotal = new TextBlock
         {
@@ -847,12 +846,12 @@ public partial class CanteenPosWindow : Window
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        System.Windows.Controls.Grid.SetColumn(lineTotal, 0);
+        Grid.SetColumn(lineTotal, 0);
         bottomRow.Children.Add(lineTotal);
 
         var qtyBox = new Border
         {
-            Background = System.Windows.Media.Brushes.White,
+            Background = Brushes.White,
             BorderBrush = BorderLight,
             BorderThickness = new Thickness(1.5),
             CornerRadius = new CornerRadius(20),
@@ -889,7 +888,7 @@ public partial class CanteenPosWindow : Window
         }));
 
         qtyBox.Child = qtyPanel;
-        System.Windows.Controls.Grid.SetColumn(qtyBox, 1);
+        Grid.SetColumn(qtyBox, 1);
         bottomRow.Children.Add(qtyBox);
 
         stack.Children.Add(bottomRow);
@@ -1194,7 +1193,7 @@ public partial class CanteenPosWindow : Window
         // A null or zero DailyLimit reads as unlimited; with limit 50 and no RemainingToday the
         // line shows 50.00 of 50.00.
         TxtCustomerLimit.Text = customer.DailyLimit is { } dailyLimit && dailyLimit != 0
-            ? $"Bugün kalan limit: {customer.RemainingToday ?? customer.DailyLimit.Value:0.00} ₺ / {customer.DailyLimit:0.00} ₺"
+            ? $"Bugün kalan limit: {customer.RemainingToday ?? dailyLimit:0.00} ₺ / {dailyLimit:0.00} ₺"
             : "Günlük limit: Sınırsız";
 
         // The restricted list is shown by name, as received; an empty list hides the red line.
@@ -1228,8 +1227,8 @@ public partial class CanteenPosWindow : Window
     {
         BtnGeneralCustomer.Content = _isGeneralCustomerSelected ? "✓ Genel Müşteri Seçildi" : "👤 Genel Müşteri";
         BtnGeneralCustomer.Background = _isGeneralCustomerSelected
-            ? new SolidColorBrush(Color.FromRgb(79, 70, 229))
-            : new SolidColorBrush(Color.FromRgb(241, 245, 249));
+            ? AccentIndigo
+            : SurfaceMuted;
         BtnGeneralCustomer.Foreground = _isGeneralCustomerSelected
             ? Brushes.White
             : new SolidColorBrush(Color.FromRgb(51, 65, 85));
@@ -1343,9 +1342,9 @@ public partial class CanteenPosWindow : Window
         var dialog = new CanteenBalanceTopUpWindow(_api, _db, _session) { Owner = this };
         // Only the active customer is refreshed, and only when the changed student is the one
         // shown.
-        dialog.BalanceChanged += (studentIdChanged, newBalance) =>
+        dialog.BalanceChanged += (changedPersonId, newBalance) =>
         {
-            if (_customer?.StudentId == studentIdChanged)
+            if (_customer?.StudentId == changedPersonId)
             {
                 // A copy with the new balance keeps restrictions, limits and identifiers, so later
                 // wallet checks use the updated balance.
@@ -1386,10 +1385,10 @@ public partial class CanteenPosWindow : Window
 
         // Up to 15 students and 15 staff are fetched separately, so the popup lists at most 30
         // rows.
-        var matches = _db.SearchStudents(query, 15);
+        var studentMatches = _db.SearchStudents(query, 15);
         var staffMatches = _db.SearchStaff(query, 15);
         // With no match at all the popup still opens, showing the no-result message.
-        if (matches.Count == 0 && staffMatches.Count == 0)
+        if (studentMatches.Count == 0 && staffMatches.Count == 0)
         {
             StudentSearchResults.Children.Add(new TextBlock
             {
@@ -1402,7 +1401,7 @@ public partial class CanteenPosWindow : Window
             return;
         }
 
-        foreach (var student in matches)
+        foreach (var student in studentMatches)
         {
             StudentSearchResults.Children.Add(BuildStudentSearchRow(student));
         }
@@ -1426,14 +1425,14 @@ public partial class CanteenPosWindow : Window
             Margin = new Thickness(0, 1, 0, 1),
             CornerRadius = new CornerRadius(8),
             Cursor = Cursors.Hand,
-            Background = System.Windows.Media.Brushes.Transparent
+            Background = Brushes.Transparent
         };
         row.MouseEnter += (_, _) => row.Background = SurfaceMuted;
-        row.MouseLeave += (_, _) => row.Background = System.Windows.Media.Brushes.Transparent;
+        row.MouseLeave += (_, _) => row.Background = Brushes.Transparent;
 
-        var grid = new System.Windows.Controls.Grid();
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var info = new StackPanel();
         // The row shows DisplayName, while the selected customer uses FullName.
@@ -1449,7 +1448,7 @@ public partial class CanteenPosWindow : Window
             FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        System.Windows.Controls.Grid.SetColumn(balance, 1);
+        Grid.SetColumn(balance, 1);
         grid.Children.Add(balance);
 
         row.Child = grid;
@@ -1506,19 +1505,19 @@ public partial class CanteenPosWindow : Window
             Margin = new Thickness(0, 1, 0, 1),
             CornerRadius = new CornerRadius(8),
             Cursor = Cursors.Hand,
-            Background = System.Windows.Media.Brushes.Transparent
+            Background = Brushes.Transparent
         };
         row.MouseEnter += (_, _) => row.Background = SurfaceMuted;
-        row.MouseLeave += (_, _) => row.Background = System.Windows.Media.Brushes.Transparent;
+        row.MouseLeave += (_, _) => row.Background = Brushes.Transparent;
 
-        var grid = new System.Windows.Controls.Grid();
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var info = new StackPanel();
         info.Children.Add(new TextBlock { Text = student.FullName, Foreground = TextDark, FontSize = 13, FontWeight = FontWeights.SemiBold });
         info.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(student.Classroom) ? student.StudentNumber : $"{student.Classroom} · {student.StudentNumber}", Foreground = TextMuted, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
-        System.Windows.Controls.Grid.SetColumn(info, 0);
+        Grid.SetColumn(info, 0);
         grid.Children.Add(info);
 
         var balance = new TextBlock
@@ -1529,7 +1528,7 @@ public partial class CanteenPosWindow : Window
             FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        System.Windows.Controls.Grid.SetColumn(balance, 1);
+        Grid.SetColumn(balance, 1);
         grid.Children.Add(balance);
 
         row.Child = grid;
