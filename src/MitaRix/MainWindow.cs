@@ -174,14 +174,14 @@ public partial class MainWindow : Window
                     return btn;
                 }
 
-                // 1. Ayarlar (Okul Değiştir) Butonu
+                // Ayarlar (Okul Değiştir) Butonu
                 const settingsBtn = createBtn('schooly-btn-settings', '&#9881;', 'Okul / Alan Adı Ayarları (Ctrl+Shift+S)', '#334155', '#475569', () => {
                     if (window.chrome && window.chrome.webview) {
                         window.chrome.webview.postMessage('open-settings');
                     }
                 });
 
-                // 2. Yenile Butonu
+                // Yenile Butonu
                 const reloadBtn = createBtn('schooly-btn-reload', '&#8635;', 'Sayfayı Yenile', '#334155', '#475569', () => {
                     if (window.chrome && window.chrome.webview) {
                         window.chrome.webview.postMessage('reload-app');
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                     window.chrome?.webview?.postMessage('minimize-app');
                 });
 
-                // 3. Kapat Butonu (Kırmızı)
+                // Kapat Butonu (Kırmızı)
                 const closeBtn = createBtn('schooly-btn-close', '&#10005;', 'Uygulamayı Kapat', '#EF4444', '#DC2626', () => {
                     if (window.chrome && window.chrome.webview) {
                         window.chrome.webview.postMessage('close-app');
@@ -367,16 +367,15 @@ public partial class MainWindow : Window
             await WebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 BrowserDiagnosticsScript);
 
-            string url = _config.EffectiveUrl;
             // Assigning Source starts the first navigation, which raises OnNavigationStarting and
             // later OnNavigationCompleted.
-            WebView.Source = new Uri(url);
+            WebView.Source = new Uri(_config.EffectiveUrl);
 
             // Arka planda otomatik güncelleme kanalını kontrol et
             _ = Task.Run(async () =>
             {
-                // The update check waits 4 seconds, then runs on the UI thread through the
-                // dispatcher because it is given this window.
+                // The update check waits 4 seconds, then runs on the UI thread through this
+                // window's dispatcher.
                 await Task.Delay(4000);
                 await Dispatcher.InvokeAsync(() => UpdaterService.CheckForUpdatesAsync(this));
             });

@@ -32,8 +32,7 @@ internal static class UpdateIntegrityVerifier
             return false;
         }
 
-        // SHA-512 digests are 64 bytes.
-        if (expectedHash.Length != 64)
+        if (expectedHash.Length != SHA512.HashSizeInBytes)
         {
             return false;
         }

@@ -77,7 +77,7 @@ public static class UpdaterService
                 // The dialog and the progress window must be created on the UI thread, because
                 // this check may run elsewhere. The lambda's task is awaited too, so its errors
                 // reach the catch below.
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+                await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     var result = ShowMessage(owner,
                         $"MitaRix için yeni bir güncelleme mevcut (v{remoteVersion}).\n" +
@@ -122,12 +122,12 @@ public static class UpdaterService
 
     private static async Task DownloadAndInstallAsync(string yaml, Version newVersion, string latestYmlUrl, Window? owner)
     {
-        var installerFileName = ParsePath(yaml);
+        var packageFileName = ParsePath(yaml);
         var expectedSha512 = ParseSha512(yaml);
         // The package is resolved next to the manifest. For example, ".../downloads/latest.yml"
         // with path "MitaRix.exe" gives ".../downloads/MitaRix.exe".
         var downloadBaseUrl = latestYmlUrl[..(latestYmlUrl.LastIndexOf('/') + 1)];
-        var downloadUrl = downloadBaseUrl + installerFileName;
+        var downloadUrl = downloadBaseUrl + packageFileName;
         var tempExe = Path.Combine(Path.GetTempPath(), $"MitaRix_{newVersion}.exe");
         DownloadProgressWindow? progress = null;
 
@@ -186,26 +186,26 @@ public static class UpdaterService
             // which the script is written in (without a byte-order mark, which would break the
             // first line), so paths with Turkish letters are read as they are.
             var batchContent =
-                $"@echo off\n" +
-                $"chcp 65001 >nul\n" +
-                $"echo MitaRix guncelleniyor, lutfen bekleyin...\n" +
-                $"set RETRIES=0\n" +
-                $":copyloop\n" +
+                "@echo off\n" +
+                "chcp 65001 >nul\n" +
+                "echo MitaRix guncelleniyor, lutfen bekleyin...\n" +
+                "set RETRIES=0\n" +
+                ":copyloop\n" +
                 $"copy /Y \"{tempExe}\" \"{currentExe}\" >nul 2>&1\n" +
-                $"if %errorlevel% equ 0 goto copied\n" +
-                $"set /a RETRIES+=1\n" +
-                $"if %RETRIES% geq {15} goto copyfailed\n" +
-                $"timeout /t 1 /nobreak > nul\n" +
-                $"goto copyloop\n" +
-                $":copied\n" +
+                "if %errorlevel% equ 0 goto copied\n" +
+                "set /a RETRIES+=1\n" +
+                "if %RETRIES% geq 15 goto copyfailed\n" +
+                "timeout /t 1 /nobreak > nul\n" +
+                "goto copyloop\n" +
+                ":copied\n" +
                 $"start \"\" \"{currentExe}\"{arguments}\n" +
-                $"goto cleanup\n" +
-                $":copyfailed\n" +
-                $"echo Guncelleme kopyalanamadi, mevcut surum yeniden baslatiliyor.\n" +
+                "goto cleanup\n" +
+                ":copyfailed\n" +
+                "echo Guncelleme kopyalanamadi, mevcut surum yeniden baslatiliyor.\n" +
                 $"start \"\" \"{currentExe}\"{arguments}\n" +
-                $":cleanup\n" +
+                ":cleanup\n" +
                 $"del \"{tempExe}\" 2>nul\n" +
-                $"del \"%~0\"";
+                "del \"%~0\"";
             await File.WriteAllTextAsync(batchPath, batchContent, new UTF8Encoding(false));
 
             ShowMessage(owner, "MitaRix güncellemesi indirildi!\nUygulama yeniden başlatılıyor.",
@@ -219,7 +219,7 @@ public static class UpdaterService
                 WindowStyle = ProcessWindowStyle.Hidden,
                 CreateNoWindow = true
             });
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
         catch (Exception ex)
         {
