@@ -14,18 +14,18 @@ namespace MitaRix.CanteenPos;
 /// <summary>Kantin verilerini CSV olarak dışarı/içeri aktarır.</summary>
 public static class CanteenCsv
 {
-    private static readonly string[] Header =
+    private static readonly string[] ProductHeader =
         ["Ürün Adı", "Kategori", "Barkod", "Satış Fiyatı", "Maliyet", "Stok", "Görsel URL", "Durum"];
 
     /// <summary>Ürünleri noktalı virgül ayraçlı CSV (UTF-8 BOM) olarak yazar — Excel'de açılır.</summary>
     public static void ExportProducts(string path, IEnumerable<CanteenProductAdminDto> products)
     {
         var sb = new StringBuilder();
-        sb.AppendLine(string.Join(';', Header));
+        sb.AppendLine(string.Join(';', ProductHeader));
         foreach (var p in products)
         {
-            // Column order here matches Header and is the order ParseImport reads back. Numeric
-            // fields are not escaped because invariant-culture numbers contain no semicolon.
+            // Column order here matches ProductHeader and is the order ParseImport reads back.
+            // Numeric fields are not escaped because invariant-culture numbers contain no semicolon.
             sb.AppendLine(string.Join(';',
                 Escape(p.Name),
                 Escape(p.CategoryName),
@@ -148,16 +148,16 @@ public static class CanteenCsv
             // column name, so a file without a header loses no data.
             if (i == 0 && line.Contains("Ürün Adı", StringComparison.OrdinalIgnoreCase)) continue; // başlık
 
-            var f = SplitCsvLine(line);
+            var fields = SplitCsvLine(line);
             // Error messages count lines from 1, as a text editor does, with blank lines included.
             var rowNo = firstLine + 1;
-            if (f.Length < 4)
+            if (fields.Length < 4)
             {
                 errors.Add($"Satır {rowNo}: sütun sayısı yetersiz (en az Ürün Adı, Kategori, Barkod, Fiyat gerekli).");
                 continue;
             }
 
-            var name = f[0].Trim();
+            var name = fields[0].Trim();
             if (string.IsNullOrWhiteSpace(name))
             {
                 errors.Add($"Satır {rowNo}: ürün adı boş.");
@@ -165,27 +165,27 @@ public static class CanteenCsv
             }
             // Price is the only numeric field that rejects a row: it must parse and be above zero,
             // so 0 or -3 is reported as an error.
-            if (!decimal.TryParse(f.Length > 3 ? f[3] : "", NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price <= 0)
+            if (!decimal.TryParse(fields.Length > 3 ? fields[3] : "", NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price <= 0)
             {
                 errors.Add($"Satır {rowNo}: geçersiz satış fiyatı.");
                 continue;
             }
             // Cost and stock are optional: a missing or unreadable value leaves 0, and a negative
             // cost is raised to 0 below.
-            decimal.TryParse(f.Length > 4 ? f[4] : "", NumberStyles.Number, CultureInfo.InvariantCulture, out var cost);
-            int.TryParse(f.Length > 5 ? f[5] : "", out var stock);
+            decimal.TryParse(fields.Length > 4 ? fields[4] : "", NumberStyles.Number, CultureInfo.InvariantCulture, out var cost);
+            int.TryParse(fields.Length > 5 ? fields[5] : "", out var stock);
 
             // Blank category, barcode or image cells become null. ApplyPriceUpdate is always true
             // for imported rows.
             rows.Add(new BulkImportProductRowDto
             {
                 Name = name,
-                CategoryName = f.Length > 1 && !string.IsNullOrWhiteSpace(f[1]) ? f[1].Trim() : null,
-                Barcode = f.Length > 2 && !string.IsNullOrWhiteSpace(f[2]) ? f[2].Trim() : null,
+                CategoryName = fields.Length > 1 && !string.IsNullOrWhiteSpace(fields[1]) ? fields[1].Trim() : null,
+                Barcode = fields.Length > 2 && !string.IsNullOrWhiteSpace(fields[2]) ? fields[2].Trim() : null,
                 Price = price,
                 CostPrice = cost < 0 ? 0 : cost,
                 StockQuantity = stock,
-                ImageUrl = f.Length > 6 && !string.IsNullOrWhiteSpace(f[6]) ? f[6].Trim() : null,
+                ImageUrl = fields.Length > 6 && !string.IsNullOrWhiteSpace(fields[6]) ? fields[6].Trim() : null,
                 ApplyPriceUpdate = true,
             });
         }

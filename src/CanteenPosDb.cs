@@ -146,7 +146,7 @@ public sealed class CanteenPosDb
     public List<(string ClientId, string RequestJson)> GetPendingSales() =>
         Query("SELECT client_id, request_json FROM pending_sales WHERE status = 'pending' ORDER BY seq", r => (r.GetString(0), r.GetString(1)));
 
-    public int GetPendingSalesCount() => Count("pending_sales");
+    public int GetPendingSalesCount() => CountPending("pending_sales");
 
     public void MarkSaleSynced(string clientId) => SetStatus("pending_sales", "client_id", clientId, "synced", null);
 
@@ -167,7 +167,7 @@ public sealed class CanteenPosDb
         Query("SELECT request_id, student_id, amount, mode, note FROM pending_wallet_operations WHERE status = 'pending' ORDER BY seq",
             r => new PendingWalletOperation(r.GetString(0), r.GetGuid(1), r.GetDecimal(2), r.GetString(3), Text(r, 4)));
 
-    public int GetPendingWalletOperationsCount() => Count("pending_wallet_operations");
+    public int GetPendingWalletOperationsCount() => CountPending("pending_wallet_operations");
 
     public void MarkWalletOperationSynced(string requestId) => SetStatus("pending_wallet_operations", "request_id", requestId, "synced", null);
 
@@ -258,7 +258,7 @@ public sealed class CanteenPosDb
         transaction.Commit();
     }
 
-    private int Count(string table)
+    private int CountPending(string table)
     {
         using var connection = Open();
         using var command = Command(connection, $"SELECT COUNT(*) FROM {table} WHERE status = 'pending'");

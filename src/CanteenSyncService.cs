@@ -132,9 +132,8 @@ public sealed class CanteenSyncService : IDisposable
                 next = CanteenConnectionState.InitialSyncing;
             }
 
-            // This is read before _state is overwritten, so it means the previous state was
-            // Offline.
-            var becameOnline = _state == CanteenConnectionState.Offline;
+            // Read before _state is overwritten.
+            var wasOffline = _state == CanteenConnectionState.Offline;
             if (next != _state)
             {
                 _state = next;
@@ -143,10 +142,10 @@ public sealed class CanteenSyncService : IDisposable
             }
 
             // Example: two missed pings set Offline. The next success sets Online or
-            // InitialSyncing and becameOnline is true, so queued items go out without waiting for
+            // InitialSyncing and wasOffline is true, so queued items go out without waiting for
             // the timer. The second clause also fires on the first successful ping after startup.
             // The task is not awaited.
-            if ((becameOnline && _state != CanteenConnectionState.Offline)
+            if ((wasOffline && _state != CanteenConnectionState.Offline)
                 || (!wasConnectivityConfirmed && _connectivityConfirmed))
             {
                 // Bağlantı geri geldi: beklemeden senkron döngüsü (kuyruk drenajı + katalog).

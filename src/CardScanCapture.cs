@@ -19,7 +19,7 @@ public sealed class CardScanCapture
     private const int DebounceMs = 450;
     private const double MaxAverageMsPerChar = 150;
 
-    private readonly System.Diagnostics.Stopwatch _stopwatch = new();
+    private readonly Stopwatch _stopwatch = new();
     private readonly System.Windows.Threading.DispatcherTimer _debounceTimer;
     private readonly StringBuilder _buffer = new();
     private long _scanStartAt;

@@ -146,7 +146,7 @@ public static class EscPosReceiptBuilder
     private static byte[] Encode(string text)
     {
         var safe = Transliterate(text);
-        // Code page 437 is not built into .NET 8; this needs CodePagesEncodingProvider registered
+        // Code page 437 is not built into .NET; this needs CodePagesEncodingProvider registered
         // at startup or it throws.
         return Encoding.GetEncoding(437,
             EncoderFallback.ReplacementFallback,

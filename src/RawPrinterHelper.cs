@@ -1,7 +1,8 @@
 /*
  * Talks to the Windows print spooler (winspool.drv) directly: lists the local and connected
  * printers, reads the default printer, and sends ready-made ESC/POS bytes as one RAW job so the
- * driver passes them to the receipt printer untouched. Failures surface as Win32Exception.
+ * driver passes them to the receipt printer untouched. A failed send surfaces as Win32Exception;
+ * listing printers or reading the default one gives an empty list or null instead.
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
