@@ -31,8 +31,7 @@ public partial class CanteenCheckoutWindow : Window
     private void OnDigitClicked(object sender, RoutedEventArgs e)
     {
         if (sender is not Button b) return;
-        // The nine-digit cap keeps the kuruş value inside a long and limits the amount to at most
-        // 9,999,999.99.
+        // The nine-digit cap limits the amount to at most 9,999,999.99 (999,999,999 kuruş).
         if (_digits.Length >= 9) return;
         _digits += (string)b.Tag;
         UpdateTenderedDisplay();

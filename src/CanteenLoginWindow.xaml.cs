@@ -35,7 +35,7 @@ public partial class CanteenLoginWindow : Window
         Loaded += (_, _) => TxtUsername.Focus();
     }
 
-    private void OnKeyDown(object sender, KeyEventArgs e)
+    private void OnWindowKeyDown(object sender, KeyEventArgs e)
     {
         // Enter reuses the click handler; the IsEnabled check stops a second login while one is in
         // flight, since the button is disabled during the request.

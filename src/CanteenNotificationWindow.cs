@@ -10,7 +10,7 @@ using System.Windows.Threading;
 /// <summary>
 /// Kısa süreli, kendiliğinden kapanan bir bildirim (toast) penceresi.
 /// Birden çok uyarı gelirse alt alta dizilir.
-/// Bilgiyi devreden çıkarmaz; otomatik kapanır.
+/// Odak almaz, akışı engellemez; kendiliğinden kapanır.
 /// </summary>
 public partial class CanteenNotificationWindow : Window
 {
@@ -28,7 +28,7 @@ public partial class CanteenNotificationWindow : Window
 
     private readonly DispatcherTimer _timer;
 
-    public CanteenNotificationWindow(string message, CanteenNotifyKind kind, string title)
+    public CanteenNotificationWindow(string message, CanteenNotifyKind kind, string? title)
     {
         InitializeComponent();
 
@@ -53,7 +53,7 @@ public partial class CanteenNotificationWindow : Window
         IconBadge.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(badge));
         TxtIcon.Text = icon;
         TxtIcon.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(fore));
-        ProgressBar.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(fore));
+        CountdownBar.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(fore));
         BtnClose.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(badge));
         BtnClose.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(fore));
 
@@ -70,13 +70,13 @@ public partial class CanteenNotificationWindow : Window
         Loaded += (_, _) =>
         {
             Position();
-            ProgressBar.Width = ActualWidth;
+            CountdownBar.Width = ActualWidth;
             // The bar shrinks linearly from full width to zero over the display time.
             var anim = new DoubleAnimation(ActualWidth, 0, TimeSpan.FromMilliseconds(duration))
             {
                 EasingFunction = null,
             };
-            ProgressBar.BeginAnimation(FrameworkElement.WidthProperty, anim);
+            CountdownBar.BeginAnimation(FrameworkElement.WidthProperty, anim);
         };
         // Later toasts move up into the freed slot.
         Closed += (_, _) => { Active.Remove(this); RepositionAll(); };

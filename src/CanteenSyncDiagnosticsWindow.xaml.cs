@@ -64,13 +64,13 @@ public partial class CanteenSyncDiagnosticsWindow : Window
             _ => ("•", "#94A3B8")
         };
 
-        // The badge colour always equals the accent; only the text differs per state.
-        var (badgeText, badgeHex) = step.State switch
+        // The badge takes the accent colour; only the text differs per state.
+        var badgeText = step.State switch
         {
-            CanteenSyncStepState.Succeeded => ("Tamamlandı", accentHex),
-            CanteenSyncStepState.InProgress => ("İşleniyor…", accentHex),
-            CanteenSyncStepState.Failed => ("Hata", accentHex),
-            _ => ("Bekliyor", accentHex)
+            CanteenSyncStepState.Succeeded => "Tamamlandı",
+            CanteenSyncStepState.InProgress => "İşleniyor…",
+            CanteenSyncStepState.Failed => "Hata",
+            _ => "Bekliyor"
         };
 
         var border = new Border
@@ -81,7 +81,7 @@ public partial class CanteenSyncDiagnosticsWindow : Window
             Margin = new Thickness(0, 0, 0, 6)
         };
 
-        var dock = new StackPanel();
+        var content = new StackPanel();
         var header = new Grid();
         // The star column gives the title the remaining width and pushes the auto-sized badge to
         // the right edge.
@@ -113,17 +113,17 @@ public partial class CanteenSyncDiagnosticsWindow : Window
             Text = badgeText,
             FontSize = 12,
             FontWeight = FontWeights.Bold,
-            Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(badgeHex)!)
+            Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(accentHex)!)
         });
         Grid.SetColumn(badge, 1);
         header.Children.Add(badge);
 
-        dock.Children.Add(header);
+        content.Children.Add(header);
 
         // A Failed step without error text shows just its header.
         if (step.State == CanteenSyncStepState.Failed && !string.IsNullOrWhiteSpace(step.Error))
         {
-            dock.Children.Add(new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = step.Error,
                 FontSize = 11,
@@ -133,7 +133,7 @@ public partial class CanteenSyncDiagnosticsWindow : Window
             });
         }
 
-        border.Child = dock;
+        border.Child = content;
         return border;
     }
 

@@ -13,13 +13,13 @@ public static class CanteenNotify
     /// <summary>Önceden var olan <c>alert()</c> davranışı: pencerenin ortasında beliren toast bildirim.</summary>
     public static void Show(Window? owner, string message, CanteenNotifyKind kind, string? title = null)
     {
-        // Any failure to build or show the toast is logged and swallowed. The calling sale flow
+        // Any failure to build or show the toast is logged and swallowed. The caller's flow
         // continues without the notice.
         try
         {
             // A null title is passed on as is. The constructor treats null or blank as no title
             // and keeps the title line hidden.
-            new CanteenNotificationWindow(message, kind, title!) { Owner = owner }.ShowToast();
+            new CanteenNotificationWindow(message, kind, title) { Owner = owner }.ShowToast();
         }
         catch (Exception ex)
         {
