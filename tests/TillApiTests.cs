@@ -219,7 +219,7 @@ public class TillApiTests : StubServerTest
     }
 
     [Fact]
-    public async Task CardScanHub_RaisesTheGateReadersScan_DropsOtherSchoolsAndEmptyUids()
+    public async Task CardScanHub_RaisesTheGateReadersScan_DropsOtherSchools()
     {
         var (api, login) = await LoginAsync();
         var scans = new List<string>();

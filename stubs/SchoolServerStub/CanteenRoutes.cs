@@ -26,7 +26,7 @@ internal static class CanteenRoutes
     private static object ProductDto(StubProduct p) =>
         new { p.Id, p.CategoryId, p.Name, p.Barcode, p.Price, p.StockQuantity, p.ImageUrl, p.IsActive };
 
-    private static object AdminDto(StubState s, StubProduct p) => new
+    private static object AdminProductDto(StubState s, StubProduct p) => new
     {
         p.Id, p.CategoryId, CategoryName = s.Categories.FirstOrDefault(c => c.Id == p.CategoryId)?.Name ?? "",
         p.Name, p.Barcode, p.Price, p.CostPrice, p.StockQuantity, p.LowStockThreshold, p.ImageUrl, p.IsActive
@@ -85,14 +85,14 @@ internal static class CanteenRoutes
         api.MapPost("/wallets/{studentId:guid}/deposit", (Guid studentId, WalletRequest req) =>
         {
             var key = req.IsOfflineSync && !string.IsNullOrWhiteSpace(req.OfflineClientId) ? "deposit:" + req.OfflineClientId : null;
-            if (key is not null && s.OfflineResults.TryGetValue(key, out var first)) return Results.Ok(first);
+            if (key is not null && s.ResultsByClientId.TryGetValue(key, out var first)) return Results.Ok(first);
             if (req.Amount <= 0) return Error("Tutar sıfırdan büyük olmalı.");
             if (s.Students.FirstOrDefault(x => x.Id == studentId) is not { } x) return Error("Öğrenci bulunamadı.", 404);
             x.Balance += req.Amount;
             var result = new { NewBalance = x.Balance };
-            if (key is not null) s.OfflineResults[key] = result;
+            if (key is not null) s.ResultsByClientId[key] = result;
             return Results.Ok(result);
-        }).Need("canteen:balance:topup");
+        }).RequirePermission("canteen:balance:topup");
 
         api.MapPost("/wallets/{studentId:guid}/deduct", (Guid studentId, WalletRequest req) =>
         {
@@ -101,7 +101,7 @@ internal static class CanteenRoutes
             if (x.Balance < req.Amount) return Error($"Yetersiz bakiye. Bakiye: {Money(x.Balance)}.");
             x.Balance -= req.Amount;
             return Results.Ok(new { NewBalance = x.Balance });
-        }).Need("canteen:balance:deduct");
+        }).RequirePermission("canteen:balance:deduct");
 
         api.MapPost("/staff-wallets/{sourceType}/{staffId:guid}/change", (string sourceType, Guid staffId, WalletRequest req, HttpContext ctx) =>
         {
@@ -117,7 +117,7 @@ internal static class CanteenRoutes
     private static void MapSales(RouteGroupBuilder api, StubState s)
     {
         api.MapPost("/sales", (CheckoutRequest req, HttpContext ctx) => Checkout(s, req, CurrentUser(ctx).Username));
-        api.MapGet("/sales", () => s.Sales.OrderByDescending(x => x.CreatedAt).ToList()).Need("canteen:sales:read");
+        api.MapGet("/sales", () => s.Sales.OrderByDescending(x => x.CreatedAt).ToList()).RequirePermission("canteen:sales:read");
 
         // A void gives a wallet sale's amount back to its wallet and the items back to stock.
         api.MapPost("/sales/{id:guid}/void", (Guid id, VoidRequest req, HttpContext ctx) =>
@@ -137,7 +137,7 @@ internal static class CanteenRoutes
             sale.VoidedBy = CurrentUser(ctx).Username;
             sale.VoidReason = req.Reason.Trim();
             return Results.Ok(sale);
-        }).Need("canteen:sales:read");
+        }).RequirePermission("canteen:sales:read");
     }
 
     /// <summary>
@@ -147,7 +147,7 @@ internal static class CanteenRoutes
     private static IResult Checkout(StubState s, CheckoutRequest req, string cashier)
     {
         var key = !string.IsNullOrWhiteSpace(req.OfflineClientId) ? "sale:" + req.OfflineClientId : null;
-        if (key is not null && s.OfflineResults.TryGetValue(key, out var first)) return Results.Ok(first);
+        if (key is not null && s.ResultsByClientId.TryGetValue(key, out var first)) return Results.Ok(first);
 
         var paymentType = PaymentTypes.FirstOrDefault(t => SameText(t, req.PaymentType));
         if (paymentType is null) return Error("Geçersiz ödeme türü.");
@@ -178,8 +178,8 @@ internal static class CanteenRoutes
             if (staff is null) return Error("Personel bulunamadı.");
         }
 
-        var wallet = paymentType == "Wallet";
-        if (wallet)
+        var payByWallet = paymentType == "Wallet";
+        if (payByWallet)
         {
             if (student is null && staff is null) return Error("Cüzdan ile ödeme için öğrenci ya da personel seçilmeli.");
             var balance = student?.Balance ?? staff!.Balance;
@@ -210,13 +210,13 @@ internal static class CanteenRoutes
                 ProductId = l.Product.Id, ProductName = l.Product.Name, Quantity = l.Quantity,
                 UnitPrice = l.Product.Price, TotalPrice = l.Product.Price * l.Quantity
             }).ToList(),
-            WalletStudent = wallet ? student : null,
-            WalletStaff = wallet ? staff : null
+            WalletStudent = payByWallet ? student : null,
+            WalletStaff = payByWallet ? staff : null
         };
         s.Sales.Add(sale);
 
         var result = new { SaleId = sale.Id, sale.ReceiptNumber, sale.TotalAmount };
-        if (key is not null) s.OfflineResults[key] = result;
+        if (key is not null) s.ResultsByClientId[key] = result;
         return Results.Ok(result);
     }
 
@@ -246,27 +246,27 @@ internal static class CanteenRoutes
     {
         const string productsWrite = "canteen:products:write", categoriesWrite = "canteen:categories:write";
 
-        api.MapGet("/admin/products", () => s.Products.Select(p => AdminDto(s, p)).ToList());
+        api.MapGet("/admin/products", () => s.Products.Select(p => AdminProductDto(s, p)).ToList());
 
         api.MapPost("/admin/products", (ProductBody req) =>
         {
             var p = new StubProduct { Id = Guid.NewGuid() };
             if (ApplyProduct(s, p, req) is { } refused) return refused;
             s.Products.Add(p);
-            return Results.Ok(AdminDto(s, p));
-        }).Need(productsWrite);
+            return Results.Ok(AdminProductDto(s, p));
+        }).RequirePermission(productsWrite);
 
         api.MapPut("/admin/products/{id:guid}", (Guid id, ProductBody req) =>
             s.Products.FirstOrDefault(x => x.Id == id) is not { } p ? Error("Ürün bulunamadı.", 404)
-            : ApplyProduct(s, p, req) ?? Results.Ok(AdminDto(s, p))).Need(productsWrite);
+            : ApplyProduct(s, p, req) ?? Results.Ok(AdminProductDto(s, p))).RequirePermission(productsWrite);
 
         api.MapPost("/admin/products/{id:guid}/stock", (Guid id, StockRequest req) =>
         {
             if (s.Products.FirstOrDefault(x => x.Id == id) is not { } p) return Error("Ürün bulunamadı.", 404);
             if (p.StockQuantity + req.Quantity < 0) return Error($"Stok sıfırın altına düşemez (mevcut: {p.StockQuantity}).");
             p.StockQuantity += req.Quantity;
-            return Results.Ok(AdminDto(s, p));
-        }).Need(productsWrite);
+            return Results.Ok(AdminProductDto(s, p));
+        }).RequirePermission(productsWrite);
 
         api.MapPost("/categories", (CategoryUpsert req) =>
         {
@@ -274,7 +274,7 @@ internal static class CanteenRoutes
             var c = new StubCategory { Id = Guid.NewGuid(), Name = req.Name.Trim(), DisplayOrder = req.DisplayOrder, Icon = req.Icon, IsActive = req.IsActive };
             s.Categories.Add(c);
             return Results.Ok(c);
-        }).Need(categoriesWrite);
+        }).RequirePermission(categoriesWrite);
 
         api.MapPut("/categories/{id:guid}", (Guid id, CategoryUpsert req) =>
         {
@@ -282,7 +282,7 @@ internal static class CanteenRoutes
             if (s.Categories.FirstOrDefault(x => x.Id == id) is not { } c) return Error("Kategori bulunamadı.", 404);
             (c.Name, c.DisplayOrder, c.Icon, c.IsActive) = (req.Name.Trim(), req.DisplayOrder, req.Icon, req.IsActive);
             return Results.Ok(c);
-        }).Need(categoriesWrite);
+        }).RequirePermission(categoriesWrite);
 
         // A row matches by barcode, else by name: stock is added, the price changes only when asked.
         api.MapPost("/products/bulk-import", (List<ProductBody> rows) =>
@@ -314,7 +314,7 @@ internal static class CanteenRoutes
             }
 
             return new { created, updated, skipped };
-        }).Need(productsWrite);
+        }).RequirePermission(productsWrite);
 
         api.MapPost("/products/images", async (HttpRequest request) =>
         {
@@ -324,7 +324,7 @@ internal static class CanteenRoutes
             var name = Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName).ToLowerInvariant();
             s.Images[name] = (buffer.ToArray(), string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType);
             return Results.Ok(new { url = $"{request.Scheme}://{request.Host}/uploads/{name}" });
-        }).Need(productsWrite);
+        }).RequirePermission(productsWrite);
 
         // No OCR engine runs here, so images are refused: a PDF's text (or a text file) is read instead,
         // one "name;category;barcode;price;cost;stock" line per product.
@@ -361,18 +361,18 @@ internal static class CanteenRoutes
             var inv = CultureInfo.InvariantCulture;
             for (var i = 0; i < lines.Length; i++)
             {
-                var f = lines[i].Split(';').Select(x => x.Trim()).ToArray();
-                if (f is [""]) continue;
-                if (f.Length < 6 || f[0].Length == 0
-                    || !decimal.TryParse(f[3], NumberStyles.Float, inv, out var price)
-                    || !decimal.TryParse(f[4], NumberStyles.Float, inv, out var cost)
-                    || !int.TryParse(f[5], NumberStyles.Integer, inv, out var stock))
+                var fields = lines[i].Split(';').Select(x => x.Trim()).ToArray();
+                if (fields is [""]) continue;
+                if (fields.Length < 6 || fields[0].Length == 0
+                    || !decimal.TryParse(fields[3], NumberStyles.Float, inv, out var price)
+                    || !decimal.TryParse(fields[4], NumberStyles.Float, inv, out var cost)
+                    || !int.TryParse(fields[5], NumberStyles.Integer, inv, out var stock))
                 {
                     warnings.Add($"{i + 1}. satır okunamadı: {lines[i].Trim()}");
                     continue;
                 }
 
-                items.Add(new { name = f[0], categoryName = f[1], barcode = f[2].Length == 0 ? null : f[2], price, costPrice = cost, stockQuantity = stock });
+                items.Add(new { name = fields[0], categoryName = fields[1], barcode = fields[2].Length == 0 ? null : fields[2], price, costPrice = cost, stockQuantity = stock });
             }
 
             return Results.Ok(new { items, warnings, errorMessage = items.Count == 0 ? "Dosyada okunabilen ürün satırı yok." : null });

@@ -91,8 +91,8 @@ public static class StubServer
     internal static IResult? Deny(HttpContext ctx, string permission) =>
         CurrentUser(ctx).Can(permission) ? null : Error("Bu işlem için yetkiniz yok.", 403);
 
-    internal static RouteHandlerBuilder Need(this RouteHandlerBuilder route, string permission) =>
-        route.AddEndpointFilter((f, next) => Deny(f.HttpContext, permission) is { } denied ? ValueTask.FromResult<object?>(denied) : next(f));
+    internal static RouteHandlerBuilder RequirePermission(this RouteHandlerBuilder route, string permission) =>
+        route.AddEndpointFilter((context, next) => Deny(context.HttpContext, permission) is { } denied ? ValueTask.FromResult<object?>(denied) : next(context));
 
     /// <summary>The Authorization bearer header, else the access_token query SignalR uses for websockets.</summary>
     private static string? BearerToken(HttpContext ctx)

@@ -116,7 +116,7 @@ public sealed class StubState
     public List<StubStaff> Staff { get; set; } = new();
     [JsonIgnore] public List<StubSale> Sales { get; } = new();
     /// <summary>First answer given for each client id ("sale:..." / offline "deposit:..."), so a repeat is applied once.</summary>
-    [JsonIgnore] public Dictionary<string, object> OfflineResults { get; } = new();
+    [JsonIgnore] public Dictionary<string, object> ResultsByClientId { get; } = new();
     [JsonIgnore] public Dictionary<string, (byte[] Bytes, string ContentType)> Images { get; } = new();
     [JsonIgnore] public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromMinutes(15);
 
