@@ -7,6 +7,7 @@
  * sets Applied and closes. The header and every row take their column widths from the same
  * RowColumns array, so they stay aligned.
  */
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -77,8 +78,7 @@ public partial class CanteenInvoiceOcrWindow : Window
 
     private void BuildHeaderRow()
     {
-        // Clearing first means a repeated call replaces the columns instead of appending a second
-        // set.
+        // Builds the header columns and their titles; called once, from the constructor.
         RowsHeaderRow.ColumnDefinitions.Clear();
         for (var index = 0; index < RowColumns.Length; index++)
         {
@@ -102,8 +102,8 @@ public partial class CanteenInvoiceOcrWindow : Window
         {
             Filter = "Fiş/Fatura dosyaları (*.pdf;*.png;*.jpg;*.jpeg;*.webp)|*.pdf;*.png;*.jpg;*.jpeg;*.webp",
         };
-        // ShowDialog returns bool?, so cancelling or closing the dialog leaves the previous path
-        // and button state unchanged.
+        // Cancelling or closing the dialog (false or null) leaves the previous path and button
+        // state unchanged.
         if (dialog.ShowDialog(this) != true) return;
 
         _filePath = dialog.FileName;
@@ -141,7 +141,7 @@ public partial class CanteenInvoiceOcrWindow : Window
                 fileBytes, Path.GetFileName(_filePath), contentType);
 
             // A successful call that returns no items is treated like a failure. The message comes
-            // from the server's ErrorMessage first, then the transport error, then fixed text.
+            // from the result's ErrorMessage first, then the server's refusal text, then fixed text.
             // ResultsGrid was already collapsed above, so earlier rows stay hidden.
             if (!success || result is null || result.Items.Count == 0)
             {
@@ -212,8 +212,8 @@ public partial class CanteenInvoiceOcrWindow : Window
         var barcodeBox = RowTextBox(item.Barcode ?? "", 3);
         // Prices are shown in invariant culture with at most two decimals, e.g. 12.50 becomes
         // "12.5" and 10.00 becomes "10"; OnApplyClicked parses them back in invariant culture.
-        var priceBox = RowTextBox(item.Price.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), 4);
-        var costBox = RowTextBox(item.CostPrice.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), 5);
+        var priceBox = RowTextBox(item.Price.ToString("0.##", CultureInfo.InvariantCulture), 4);
+        var costBox = RowTextBox(item.CostPrice.ToString("0.##", CultureInfo.InvariantCulture), 5);
         var stockBox = RowTextBox(item.StockQuantity.ToString(), 6);
 
         rowGrid.Children.Add(nameBox);
@@ -281,8 +281,8 @@ public partial class CanteenInvoiceOcrWindow : Window
             // Commas are turned into dots so a typed "12,50" parses as 12.50 under the invariant
             // culture.
             if (!decimal.TryParse(state.Price.Text.Replace(',', '.'),
-                System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.InvariantCulture, out var price) || price <= 0)
+                NumberStyles.Number,
+                CultureInfo.InvariantCulture, out var price) || price <= 0)
             {
                 continue;
             }
@@ -290,8 +290,8 @@ public partial class CanteenInvoiceOcrWindow : Window
             // The parse results for cost and stock are ignored; a failed parse leaves 0. For
             // example, stock "abc" sends 0. A negative cost is clamped to 0 below.
             decimal.TryParse(state.CostPrice.Text.Replace(',', '.'),
-                System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.InvariantCulture, out var cost);
+                NumberStyles.Number,
+                CultureInfo.InvariantCulture, out var cost);
             int.TryParse(state.Stock.Text, out var stock);
 
             products.Add(new BulkImportProductRowDto

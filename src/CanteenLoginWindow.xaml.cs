@@ -19,8 +19,8 @@ public partial class CanteenLoginWindow : Window
     public CanteenSession? Session { get; private set; }
 
     /// <summary>
-    /// Not readonly, because OnChangeSchoolCodeClicked replaces both this and _tenantKey, and each
-    /// login reads their current values.
+    /// The server address and school key the next login uses; OnChangeSchoolCodeClicked replaces
+    /// both.
     /// </summary>
     private string _apiBaseUrl;
     private string _tenantKey;

@@ -1478,7 +1478,7 @@ public partial class CanteenPosWindow : Window
         catch (Exception ex)
         {
             KioskLogger.Warning("canteen_pos_staff_select_failed",
-                "Personel bakiyesi tazelenemedi, yerel bakiye kullanılıyor.", null, ex);
+                "Personel bakiyesi tazelenemedi, yerel bakiye kullanılıyor.", exception: ex);
         }
 
         // If the refresh was skipped or failed, wallet is null and the cached balance from the

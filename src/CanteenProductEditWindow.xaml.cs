@@ -30,7 +30,7 @@ public partial class CanteenProductEditWindow : Window
 
     public CanteenProductEditWindow(
         CanteenApiClient api,
-        System.Collections.Generic.List<CanteenCategoryDto> categories,
+        List<CanteenCategoryDto> categories,
         CanteenProductAdminDto? existing = null)
     {
         InitializeComponent();
@@ -148,7 +148,7 @@ public partial class CanteenProductEditWindow : Window
         }
         catch (Exception ex)
         {
-            KioskLogger.Warning("canteen_pos_product_image_upload_failed", "Ürün görseli yüklenemedi.", null, ex);
+            KioskLogger.Warning("canteen_pos_product_image_upload_failed", "Ürün görseli yüklenemedi.", exception: ex);
             CanteenNotify.Error(Owner ?? this, "Görsel yüklenirken bir hata oluştu. Lütfen internet bağlantınızı kontrol edin.");
         }
         finally

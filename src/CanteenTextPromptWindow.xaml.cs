@@ -31,8 +31,8 @@ public partial class CanteenTextPromptWindow : Window
             return;
         }
 
-        // Enter confirms from anywhere in the window, so an empty box shows the status message
-        // instead of closing.
+        // Enter confirms from anywhere in the window; as with the button, an empty box shows the
+        // status message instead of closing.
         if (e.Key == Key.Enter)
         {
             OnConfirmClicked(this, new RoutedEventArgs());
