@@ -1834,11 +1834,10 @@ public partial class CanteenPosWindow : Window
             // the sale is stored for the sync service.
             KioskLogger.Warning("canteen_pos_sale_offline_queue", "Satış çevrimdışı kuyruğa alındı.",
                 new { ClientId = offlineClientId, paymentType }, ex);
-            // These flags and the client Id (the one the online request carried) let the server
+            // These flags, with the client Id the online request already carried, let the server
             // tell queued sales apart and match them when the queue is sent.
             request.IsOfflineSync = true;
             request.OfflineOccurredAt = DateTime.UtcNow;
-            request.OfflineClientId = offlineClientId;
             // The request is stored as JSON under its client Id; the web serializer options match
             // the API's naming.
             var requestJson = JsonSerializer.Serialize(request, JsonOptions);
